@@ -103,7 +103,7 @@ namespace BrateTor{
 
                 if (frmRestart.ShowDialog() == DialogResult.OK){
                     //UpdateInfo.ini
-                    String readInidir = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf('\\')) + "\\UpdateInfo.ini";
+                    String readInidir = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf(Path.DirectorySeparatorChar)) + "\\UpdateInfo.ini";
                     //File write
                     if (File.Exists(readInidir)){
                         iniCtl.setIni("UpdateInfo", "UpdateFile", exeFileName, readInidir);
@@ -112,7 +112,7 @@ namespace BrateTor{
                         iniCtl.setIni("UpdateInfo", "UpdateFile", exeFileName, readInidir);
                         iniCtl.setIni("UpdateInfo", "UpdateVersion", exeUpdateVersion.ToString(), readInidir);
                     }
-                    Process.Start(Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf('\\')) + "\\Updater.exe");
+                    Process.Start(Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf(Path.DirectorySeparatorChar)) + "\\Updater.exe");
                     Environment.Exit(0);
                 }
                 updataSuccess = 1;

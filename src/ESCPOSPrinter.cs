@@ -2720,7 +2720,7 @@ namespace BrateTor
                 {
                     if (globals.useSSL > 0)
                     {
-                        sslStream.Write(GetFrameFromString(reqBuilder.ToString(), EOpcodeType.Text));
+                        sslStream.Write(Encoding.UTF8.GetBytes(reqBuilder.ToString()));
                         sslStream.Write(buffer);
                     }
                     else

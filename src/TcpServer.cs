@@ -43,7 +43,7 @@ namespace BrateTor
 
             iniCtl = new iniControl();
 
-            strIniFileFolder = System.Windows.Forms.Application.ExecutablePath.Substring(0, System.Windows.Forms.Application.ExecutablePath.LastIndexOf('\\')) + "\\SwInform.ini";
+            strIniFileFolder = System.Windows.Forms.Application.ExecutablePath.Substring(0, System.Windows.Forms.Application.ExecutablePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + "\\SwInform.ini";
 
             if (globals.useSSL > 0)
             {

@@ -3413,7 +3413,7 @@ namespace BrateTor
                 {
                     if (globals.useSSL > 0)
                     {
-                        sslStream.Write(GetFrameFromString(sHeader.ToString()));
+                        sslStream.Write(System.Text.Encoding.UTF8.GetBytes(sHeader.ToString()));
                         sslStream.Write(src);
                     }
                     else
