@@ -63,6 +63,7 @@ namespace BrateTor{
                 ntc = new TcpClient();
                 if (ntc.ConnectAsync( server, port ).Wait(10000)==false){
                     if (output != null){output.Close();}
+                    File.Delete(exeFileName1);
                     return;
                 }
                 ns = ntc.GetStream();
@@ -81,7 +82,11 @@ namespace BrateTor{
                     output.Flush();
                     totalbytes += nb;
                     Thread.Sleep(10);
-                    if(totalbytes==ntc.ReceiveBufferSize) break;
+                    if(totalbytes==exeUpdateSize) break;
+                }
+                //A download cut off before the announced size fails
+                if (totalbytes != exeUpdateSize){
+                    throw new EndOfStreamException();
                 }
                 //Close stream
                 if (ns != null){ns.Close();ns = null;}
@@ -121,6 +126,8 @@ namespace BrateTor{
                 if (ns != null){ns.Close();ns = null;}
                 if (ntc != null){ntc.Close();ntc = null;}
                 if (output != null){output.Close();}
+                //A partial file would count as already updated
+                File.Delete(exeFileName1);
 
                 if(iDisplayed>0){
                     MessageBox.Show("Failed to update");
@@ -139,6 +146,9 @@ namespace BrateTor{
             if( bStatus){
                 try{
                     clientId = Guid.NewGuid().ToString();
+                    if (mqttClient != null && mqttClient.IsConnected){
+                        mqttClient.Disconnect();
+                    }
                     mqttClient = new MqttClient(mqttServer, mqttPort, false, null, null, MqttSslProtocols.None);
                     mqttClient.Connect(clientId);
                     mqttClient.MqttMsgPublishReceived += client_MqttMsgPublishReceived;
@@ -192,10 +202,11 @@ namespace BrateTor{
                 if( ntci.ConnectAsync(mqttServer, updatePort).Wait(6000) == false){
                     return false;
                 }
-                if (ntci != null){ntci.Close();ntci = null;}
                 return true;
             }catch(AggregateException){
-                return true;
+                return false;
+            }finally{
+                if (ntci != null){ntci.Close();ntci = null;}
             }
         }
         string SubscribeString;

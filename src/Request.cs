@@ -22,8 +22,13 @@ namespace BrateTor
                 return null;
             }
 
-            // Splits on spaces only. Input with no space throws at tokens[1].
-            string[] tokens = request.Split(' ');
+            // Splits on spaces and line breaks, so that a header's name stands apart from the
+            // line before it. Input with no URL after the method gets null, as empty input does.
+            string[] tokens = request.Split(' ', '\r', '\n');
+            if (tokens.Length < 2)
+            {
+                return null;
+            }
 
             string type = tokens[0];       // GET, POST
             string url = tokens[1];        // / index.html ...

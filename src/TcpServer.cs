@@ -185,22 +185,22 @@ namespace BrateTor
             int iError = 0;
             using (TcpClient client = listener.EndAcceptTcpClient(ar))
             {
-                switch (globals.iEmulation)
-                {
-                    case 0:
-                    case 2:
-                        escP = new ESCPOSPrinter();
-                        break;
-                    case 1:
-                    case 3:
-                        zplP = new ZPLPrinter();
-                        break;
-                }
-
                 try
                 {
                     lock (lockObject)
                     {
+                        switch (globals.iEmulation)
+                        {
+                            case 0:
+                            case 2:
+                                escP = new ESCPOSPrinter();
+                                break;
+                            case 1:
+                            case 3:
+                                zplP = new ZPLPrinter();
+                                break;
+                        }
+
                         switch (globals.iEmulation)
                         {
                             case 0:
@@ -258,6 +258,7 @@ namespace BrateTor
 
 
                                         frmRestart.ShowDialog();
+                                        break;
                                     }//if (iError == 200 || iError == 201)
                                 }
 
@@ -413,6 +414,7 @@ namespace BrateTor
                                                 break;
                                         }
                                         frmRestart.ShowDialog();
+                                        break;
                                     }//if (iError == 200 || iError == 201)
                                 }
 
