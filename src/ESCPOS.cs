@@ -632,10 +632,8 @@ namespace BrateTor
 
         public byte[] GS_DataMatrix_Save(int iDataLen)
         {
-            // Length bytes use the same len + 3 rule as the PDF417 and QR stores. The last header
-            // byte differs here from the other two store commands, so keep it as it stands when
-            // copying code between them.
-            return new byte[] { GS, 40, 107, (byte)((iDataLen + 3) % 256), (byte)((iDataLen + 3) / 256), 53, 80, 63 };
+            // Length bytes and the last header byte (48) as in the PDF417 and QR stores.
+            return new byte[] { GS, 40, 107, (byte)((iDataLen + 3) % 256), (byte)((iDataLen + 3) / 256), 53, 80, 48 };
         }
 
         public byte[] GS_DataMatrix_Print()

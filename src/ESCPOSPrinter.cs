@@ -85,7 +85,7 @@ namespace BrateTor
                     nextChar = inputStream.ReadByte();
                     if (nextChar == '\n') { break; }
                     if (nextChar == '\r') { continue; }
-                    if (nextChar == -1) { Thread.Sleep(1); continue; }
+                    if (nextChar == -1) { return null; }
                     data += Convert.ToChar(nextChar);
                 }
                 return data;
@@ -167,7 +167,7 @@ namespace BrateTor
                     nextChar = inputStream.ReadByte();
                     if (nextChar == '\n') { break; }
                     if (nextChar == '\r') { continue; }
-                    if (nextChar == -1) { Thread.Sleep(1); continue; }
+                    if (nextChar == -1) { return null; }
                     if(iTimeout > 10) { bTimeout = true; break; }
                     if (nextChar == 0) { Thread.Sleep(1); iTimeout++; continue; }
                     data += Convert.ToChar(nextChar);
@@ -465,6 +465,7 @@ namespace BrateTor
                 Graphics g = Graphics.FromImage(image);
                 g.Clear(color);
                 g.DrawImage(bitmap, Point.Empty);
+                g.Dispose();
                 return image;            
             }
             catch (Exception ex)
@@ -516,6 +517,7 @@ namespace BrateTor
                 byte[] imageBytes = Convert.FromBase64String(base64ImageRepresentation); // image
                 MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
                 ms.Write(imageBytes, 0, imageBytes.Length);
+                ms.Position = 0;
                 Image image = Image.FromStream(ms, true);
 
                 int iIndex = iSize;
@@ -783,7 +785,7 @@ namespace BrateTor
             catch (Exception ex)
             {
                 MessageBox.Show("PrintImageFile = "+ex.ToString());
-                return 0;
+                return -1;
             }
         }
 
@@ -1116,7 +1118,7 @@ namespace BrateTor
                                 break;
                             }
                             string enqueStr;
-                            enqueStr = str.Substring(i);
+                            enqueStr = str.Substring(i + 1);
                             if (enqueStr.Length > 0)
                             {
                                 convertAccordingToCp(enqueStr);
@@ -1189,13 +1191,13 @@ namespace BrateTor
                                 }
 
                                
-                                i = iOffset + 2;
+                                i = iOffset + 1;
                                 if ((i + 1) == strLen)
                                 {
                                     break;
                                 }
                                 string enqueStr;
-                                enqueStr = str.Substring(i);
+                                enqueStr = str.Substring(i + 1);
                                 if (enqueStr.Length > 0)
                                 {
                                     convertAccordingToCp(enqueStr);
@@ -1365,7 +1367,7 @@ namespace BrateTor
                                 break;
                             }
                             string enqueStr;
-                            enqueStr = str.Substring(i);
+                            enqueStr = str.Substring(i + 1);
                             if (enqueStr.Length > 0)
                             {
                                 convertAccordingToCp(enqueStr);
@@ -1423,7 +1425,7 @@ namespace BrateTor
                                     break;
                                 }
                                 string enqueStr;
-                                enqueStr = str.Substring(i);
+                                enqueStr = str.Substring(i + 1);
                                 if (enqueStr.Length > 0)
                                 {
                                     convertAccordingToCp(enqueStr);
@@ -2077,7 +2079,7 @@ namespace BrateTor
             try
             {                
                 sslStream.AuthenticateAsServer(globals.serverCertificate,
-                     false, System.Security.Authentication.SslProtocols.Tls11, true);
+                     false, System.Security.Authentication.SslProtocols.Tls12, true);
 
 
                 // Set timeouts for the read and write to 5 seconds.
@@ -2404,6 +2406,9 @@ namespace BrateTor
                 }
             }
 
+            bool portClosed = false;
+            try
+            {
             if (!found)
             {
                 int cp = globals.codepage;
@@ -2445,6 +2450,14 @@ namespace BrateTor
                     {
                         count = stream.Read(buffer, 0, buffer.Length);
                         iDebug = globals.iDebug;
+                    }
+                    // The body may arrive in several reads.
+                    while (count < buffer.Length)
+                    {
+                        int more = globals.useSSL > 0 ? sslStream.Read(buffer, count, buffer.Length - count) : stream.Read(buffer, count, buffer.Length - count);
+                        if (more <= 0)
+                            throw new EndOfStreamException();
+                        count += more;
                     }
                 }
                 catch (IOException e)
@@ -2740,6 +2753,7 @@ namespace BrateTor
                 if (globals.useMultiPrinter > 0)
                 {
                     hPort = LKPrint.ClosePort();
+                    portClosed = true;
                     if (hPort != 0)
                     {
                         return 201;
@@ -2867,6 +2881,8 @@ namespace BrateTor
                                 iDebug = globals.iDebug;
                                 read = sslStream.Read(data, 0, length - readOffset);
                                 iDebug = globals.iDebug;
+                                if (read <= 0)
+                                    throw new EndOfStreamException();
                                 //Append newly received data into the buffer
                                 Array.Copy(data, 0, _buffer1, readOffset, read);
                                 readOffset += read;
@@ -2906,6 +2922,8 @@ namespace BrateTor
                                 do
                                 {
                                     _start = sslStream.Read(_headerBuffer, 0, headerLength);
+                                    if (_start <= 0)
+                                        throw new EndOfStreamException();
                                     iDebug = globals.iDebug;
                                     headLength = GetHeaderLength(0);
                                     iDebug = globals.iDebug;
@@ -2963,6 +2981,8 @@ namespace BrateTor
                                         read = 0;                                        
                                         read = sslStream.Read(data, 0, length - readOffset);
                                         iDebug = globals.iDebug;
+                                        if (read <= 0)
+                                            throw new EndOfStreamException();
                                         
                                         //Append newly received data into the buffer
                                         Array.Copy(data, 0, _buffer1, readOffset, read);
@@ -3075,6 +3095,13 @@ namespace BrateTor
                             byte[] btTemp2 = new byte[length];
                             int _start2 = client.Client.Receive(btTemp2, length, SocketFlags.None);
                             iDebug = globals.iDebug;
+                            while (_start2 > 0 && _start2 < length)
+                            {
+                                int more = client.Client.Receive(btTemp2, _start2, length - _start2, SocketFlags.None);
+                                if (more <= 0)
+                                    throw new EndOfStreamException();
+                                _start2 += more;
+                            }
                             if (_start2 > 0)
                             {
                                 Array.Copy(btTemp2, 0, _buffer1, dataRead, _start2);
@@ -3111,6 +3138,8 @@ namespace BrateTor
                                     dataoffset = 0;
                                     
                                     _start1 = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
+                                    if (_start1 <= 0)
+                                        throw new EndOfStreamException();
                                     iDebug = globals.iDebug;
                                     if (_start1 == headerLength)
                                     {
@@ -3176,6 +3205,13 @@ namespace BrateTor
                                     btTemp2 = new byte[length];
                                     _start2 = client.Client.Receive(btTemp2, length, SocketFlags.None);
                                     iDebug = globals.iDebug;
+                                    while (_start2 > 0 && _start2 < length)
+                                    {
+                                        int more = client.Client.Receive(btTemp2, _start2, length - _start2, SocketFlags.None);
+                                        if (more <= 0)
+                                            throw new EndOfStreamException();
+                                        _start2 += more;
+                                    }
                                     if (_start2 > 0)
                                     {
                                         Array.Copy(btTemp2, 0, _buffer1, dataRead, _start2);
@@ -3397,18 +3433,30 @@ namespace BrateTor
                     if (globals.useMultiPrinter > 0)
                     {
                         hPort = LKPrint.ClosePort();
+                        portClosed = true;
                         if (hPort != 0)
                         {
                             return 201;
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     iDebug = globals.iDebug;
+                    PassErrorMsg = e.Message;
+                    return 101;
                 }
             }
             return 0;
+            }
+            finally
+            {
+                // A port opened above is closed on every way out that did not close it.
+                if (globals.useMultiPrinter > 0 && !portClosed)
+                {
+                    LKPrint.ClosePort();
+                }
+            }
         }
     }
 }

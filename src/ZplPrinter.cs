@@ -73,7 +73,7 @@ namespace BrateTor
                     if (data == 13)
                         continue;
                     if (data == -1)
-                        Thread.Sleep(1);
+                        return null;
                     else
                         lines += Convert.ToChar(data);
                 }
@@ -174,8 +174,7 @@ namespace BrateTor
                         continue;
                     if (next_char == -1)
                     {
-                        Thread.Sleep(1);
-                        continue;
+                        return null;
                     }
                     if (retryCount > 10)
                     {
@@ -819,7 +818,7 @@ namespace BrateTor
                 int iMlen = mStr.Length;
                 for (i = 0; i < iMlen; i++)
                 {
-                    c = msg[0];
+                    c = msg[i];
                     if (c >= '0' && c <= '9')
                     {
                         int digit = 1;
@@ -2610,7 +2609,7 @@ namespace BrateTor
             try
             {
                 sslStream.AuthenticateAsServer(globals.serverCertificate,
-                    clientCertificateRequired: false, checkCertificateRevocation: true, enabledSslProtocols: SslProtocols.Tls11);
+                    clientCertificateRequired: false, checkCertificateRevocation: true, enabledSslProtocols: SslProtocols.Tls12);
 
                 // Set timeouts for the read and write to 5 seconds.
                 sslStream.ReadTimeout = 5000;
@@ -2995,7 +2994,10 @@ namespace BrateTor
                     return (int)ErrorCode.ERR_PORT_OPEN;   // Open port Error
                 }
             }
-            
+
+            bool portClosed = false;
+            try
+            {
             if (!bValidLdn)
             {
                 int iCodePage = globals.codepage;
@@ -3018,6 +3020,12 @@ namespace BrateTor
 
             if (request.Type.Equals("POST"))
             {
+                int contentLength;
+                if (!int.TryParse(this.ContentLength, out contentLength) || contentLength < 0)
+                {
+                    PassErrorMsg = "Invalid Content-Length";
+                    return (int)ErrorCode.ERR_NOT_SUPPORT_RESTAPI;
+                }
                 byte[] buf = new byte[int.Parse(this.ContentLength)];
                 byte[] src;
 
@@ -3041,6 +3049,14 @@ namespace BrateTor
                         if (globals.iDebug > 0)
                         {
                         }   
+                    }
+                    // The body may arrive in several reads.
+                    while (bytes < buf.Length)
+                    {
+                        int more = globals.useSSL > 0 ? sslStream.Read(buf, bytes, buf.Length - bytes) : inStream.Read(buf, bytes, buf.Length - bytes);
+                        if (more <= 0)
+                            throw new EndOfStreamException();
+                        bytes += more;
                     }
                 }
                 catch (System.IO.IOException e)
@@ -3435,6 +3451,7 @@ namespace BrateTor
                 if (globals.useMultiPrinter > 0)
                 {
                     portHandle = ZPLPRINT.ClosePort();
+                    portClosed = true;
                     if (portHandle != 0)
                     {
                         return (int)ErrorCode.ERR_PORT_CLOSE;   // Close port Error
@@ -3641,6 +3658,8 @@ namespace BrateTor
                                 do
                                 {
                                     byteLen = sslStream.Read(_headerBuffer, 0, header_length); // get real header
+                                    if (byteLen <= 0)
+                                        throw new EndOfStreamException();
                                     if (globals.iDebug > 0)
                                     {
                                     }
@@ -3850,6 +3869,13 @@ namespace BrateTor
                             if (globals.iDebug > 0)
                             {
                             }
+                            while (byteLen2 > 0 && byteLen2 < payloadLength)
+                            {
+                                int more = client.Client.Receive(payloadBuf, byteLen2, payloadLength - byteLen2, SocketFlags.None);
+                                if (more <= 0)
+                                    throw new EndOfStreamException();
+                                byteLen2 += more;
+                            }
 
                             Array.Copy(payloadBuf, 0, dataBuffer, remainDataCnt, byteLen2);
                             remainDataCnt += byteLen2;
@@ -3897,6 +3923,8 @@ namespace BrateTor
                                 {
                                     header_byte_count = 0;
                                     byteLen = client.Client.Receive(rcvMinBuf, header_length, SocketFlags.None);
+                                    if (byteLen <= 0)
+                                        throw new EndOfStreamException();
                                     if (byteLen == header_length)
                                     {
                                         Array.Copy(rcvMinBuf, 0, _headerBuffer, header_byte_count, byteLen);
@@ -3961,6 +3989,13 @@ namespace BrateTor
                                     byteLen2 = client.Client.Receive(payloadBuf, payloadLength, SocketFlags.None);
                                     if (globals.iDebug > 0)
                                     {
+                                    }
+                                    while (byteLen2 > 0 && byteLen2 < payloadLength)
+                                    {
+                                        int more = client.Client.Receive(payloadBuf, byteLen2, payloadLength - byteLen2, SocketFlags.None);
+                                        if (more <= 0)
+                                            throw new EndOfStreamException();
+                                        byteLen2 += more;
                                     }
 
                                     Array.Copy(payloadBuf, 0, dataBuffer, 0, byteLen2);
@@ -4241,20 +4276,32 @@ namespace BrateTor
                     if (globals.useMultiPrinter > 0)
                     {
                         portHandle = ZPLPRINT.ClosePort();
+                        portClosed = true;
                         if (portHandle != 0)
                         {
                             return (int)ErrorCode.ERR_PORT_CLOSE;   // Close port Error
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     if (globals.iDebug > 0)
                     {
                     }
+                    PassErrorMsg = e.Message;
+                    return (int)ErrorCode.ERR_REQUEST_INVALID_FORMAT;
                 }
             }
             return (int)ErrorCode.ERR_NONE;
+            }
+            finally
+            {
+                // A port opened above is closed on every way out that did not close it.
+                if (globals.useMultiPrinter > 0 && !portClosed)
+                {
+                    ZPLPRINT.ClosePort();
+                }
+            }
         }
     }
 }

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using BrateTor;
 using Xunit;
@@ -54,10 +56,13 @@ namespace BrateTor.Tests
             return File.ReadAllBytes(PortFile);
         }
 
-        /// <summary>Sends one HTTP POST in one write and reads the reply until the server closes.</summary>
+        /// <summary>
+        /// Sends one HTTP POST, its header and the two halves of its body in three writes a moment
+        /// apart, as a network may deliver them, and reads the reply until the server closes.
+        /// </summary>
         public string Post(string path, byte[] body, Func<Stream, Stream> wrap = null)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", Port))
+            using (TcpClient client = new TcpClient("127.0.0.1", Port) { NoDelay = true, ReceiveTimeout = 10000 })
             {
                 Stream stream = client.GetStream();
                 if (wrap != null)
@@ -65,12 +70,32 @@ namespace BrateTor.Tests
                     stream = wrap(stream);
                 }
                 byte[] header = Encoding.ASCII.GetBytes("POST " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n");
-                byte[] request = new byte[header.Length + body.Length];
-                header.CopyTo(request, 0);
-                body.CopyTo(request, header.Length);
-                stream.Write(request, 0, request.Length);
+                WriteInParts(stream, header, body);
                 return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             }
+        }
+
+        /// <summary>Writes head, then data in two halves, each write a moment after the one before.</summary>
+        public static void WriteInParts(Stream stream, byte[] head, byte[] data)
+        {
+            foreach (byte[] part in new[] { head, data.Take(data.Length / 2).ToArray(), data.Skip(data.Length / 2).ToArray() })
+            {
+                stream.Write(part, 0, part.Length);
+                stream.Flush();
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>A masked WebSocket text frame's header (with its mask) and its masked payload.</summary>
+        public static byte[][] Frame(string text)
+        {
+            byte[] payload = Encoding.UTF8.GetBytes(text);
+            byte[] mask = { 1, 2, 3, 4 };
+            return new[]
+            {
+                new byte[] { 0x81, (byte)(0x80 | payload.Length) }.Concat(mask).ToArray(),
+                payload.Select((b, i) => (byte)(b ^ mask[i % 4])).ToArray()
+            };
         }
 
         public string Post(string path, string body)
