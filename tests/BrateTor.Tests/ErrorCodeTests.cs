@@ -53,6 +53,43 @@ namespace BrateTor.Tests
             }
         }
 
+        [Theory]
+        [InlineData("Emulation=0")]
+        [InlineData("Emulation=1")]
+        public void PortErrorIsShownAndLeavesTheSslSettingAlone(string settings)
+        {
+            using (ProgramHost host = new ProgramHost("MultiPrinter=1\n" + settings))
+            {
+                File.Delete(host.PortFile);
+                Directory.CreateDirectory(host.PortFile);
+                try
+                {
+                    using (TcpClient client = new TcpClient("127.0.0.1", host.Port) { ReceiveTimeout = 10000 })
+                    {
+                        byte[] request = Encoding.ASCII.GetBytes("POST /aPrintServer/Printer1/print HTTP/1.1\r\nContent-Length: 5\r\n\r\n00001");
+                        client.GetStream().Write(request, 0, request.Length);
+                        FrmRestart dialog = null;
+                        for (int i = 0; i < 100 && dialog == null; i++)
+                        {
+                            Thread.Sleep(100);
+                            dialog = Application.OpenForms.OfType<FrmRestart>().FirstOrDefault(form => form.Visible);
+                        }
+                        Assert.NotNull(dialog);
+                        Assert.Equal("Open port Error", dialog.Invoke((Func<string>)(() => dialog.PassTitle)));
+                        dialog.Invoke((MethodInvoker)(() => dialog.DialogResult = DialogResult.OK));
+
+                        // The server closes the connection once it has handled the error.
+                        Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                    }
+                    Assert.DoesNotContain("SSL=1", File.ReadAllText(ProgramHost.IniPath));
+                }
+                finally
+                {
+                    Directory.Delete(host.PortFile);
+                }
+            }
+        }
+
         /// <summary>
         /// Sends the request and, when a message is given, waits for the server's answer and sends a
         /// non-empty message in a WebSocket frame; then ends the sending side and returns what
@@ -99,42 +136,6 @@ namespace BrateTor.Tests
             {
                 listener.Stop();
                 File.Delete(ProgramHost.IniPath);
-            }
-        }
-
-        [Theory]
-        [InlineData("Emulation=0")]
-        [InlineData("Emulation=1")]
-        public void PortErrorIsShownAndLeavesTheSslSettingAlone(string settings)
-        {
-            using (ProgramHost host = new ProgramHost("MultiPrinter=1\n" + settings))
-            {
-                File.Delete(host.PortFile);
-                Directory.CreateDirectory(host.PortFile);
-                try
-                {
-                    TcpClient client = new TcpClient("127.0.0.1", host.Port) { ReceiveTimeout = 10000 };
-                    byte[] request = Encoding.ASCII.GetBytes("POST /aPrintServer/Printer1/print HTTP/1.1\r\nContent-Length: 5\r\n\r\n00001");
-                    client.GetStream().Write(request, 0, request.Length);
-                    FrmRestart dialog = null;
-                    for (int i = 0; i < 100 && dialog == null; i++)
-                    {
-                        Thread.Sleep(100);
-                        dialog = Application.OpenForms.OfType<FrmRestart>().FirstOrDefault(form => form.Visible);
-                    }
-                    Assert.NotNull(dialog);
-                    Assert.Equal("Open port Error", dialog.Invoke((Func<string>)(() => dialog.PassTitle)));
-                    dialog.Invoke((MethodInvoker)(() => dialog.DialogResult = DialogResult.OK));
-
-                    // The server closes the connection once it has handled the error.
-                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
-                    client.Close();
-                    Assert.DoesNotContain("SSL=1", File.ReadAllText(ProgramHost.IniPath));
-                }
-                finally
-                {
-                    Directory.Delete(host.PortFile);
-                }
             }
         }
     }
