@@ -102,7 +102,6 @@ namespace BrateTor
             try
             {
                 request = streamReadLineSSL(stream);
-                int iDebug = globals.iDebug;
                 if (request == null)
                     return null;
                 string[] tokens = request.Split(' ');
@@ -123,7 +122,6 @@ namespace BrateTor
             {
                 while ((line = streamReadLineSSL(stream)) != null)
                 {
-                    int iDebug = globals.iDebug;
                     if (line.Equals(""))
                     {
                         return reqBuilder.ToString();
@@ -189,7 +187,6 @@ namespace BrateTor
             try
             {
                 request = streamReadLine(stream);
-                int iDebug = globals.iDebug;
                 if (request == null)
                     return null;
                 string[] tokens = request.Split(' ');
@@ -214,7 +211,6 @@ namespace BrateTor
             {
                 while ((line = streamReadLine(stream)) != null)
                 {
-                    int iDebug = globals.iDebug;                    
                     if (line.Equals(""))
                     {                        
                         return reqBuilder.ToString();
@@ -327,7 +323,6 @@ namespace BrateTor
                 int dataLength = 0;
                 int keyIndex = 0;
                 int iOffset = 0;
-                int iDebug = globals.iDebug;
                 if (secondByte - 128 <= 125)
                 {
                     // then the remaining bits are the length
@@ -350,7 +345,6 @@ namespace BrateTor
                     iOffset = dataLength + 14;  // 14 = Second byte + Key Length & Data Length
                 }
 
-                iDebug = globals.iDebug;
                 if (iOffset > length)
                 {
                     throw new Exception("The buffer length is small than the data length");
@@ -371,7 +365,6 @@ namespace BrateTor
                     keyIterator++;
                 }
 
-                iDebug = globals.iDebug;
                 if (dataLength < 1)
                 {
                     MessageBox.Show(string.Format("Data Length value is {0}", dataLength));
@@ -2210,7 +2203,6 @@ namespace BrateTor
                     byte b = _buffer1[nIdx];
                     strHeader += string.Format("{0:X2}", b);
                 }
-                int iDebug = globals.iDebug;
 
                 if (_headerBuffer == null || _headerBuffer.Length < offset + 2)
                 {
@@ -2220,7 +2212,6 @@ namespace BrateTor
                 second = _headerBuffer[offset + 1];
                 masked = (second & 0x80) != 0;
                 length = masked ? second - 128 : second;
-                iDebug = globals.iDebug;
 
                 if (length <= 125)
                 {
@@ -2261,8 +2252,6 @@ namespace BrateTor
             int iIndex = 0;
             long hPort = 0;
 
-            int iDebug = globals.iDebug;
-            iDebug = globals.iDebug;
 
             try
             {
@@ -2272,7 +2261,6 @@ namespace BrateTor
                     
                     try
                     {
-                        iDebug = globals.iDebug;
                         try
                         {
                             sslStream.AuthenticateAsServer(globals.serverCertificate,
@@ -2319,7 +2307,6 @@ namespace BrateTor
 
                 stream = new BufferedStream(client.GetStream());
                 string reqStr = string.Empty;
-                iDebug = globals.iDebug;
                 if (globals.useSSL > 0)
                 {
                     reqStr = parseRequestSSL(sslStream);
@@ -2333,7 +2320,6 @@ namespace BrateTor
                         return -1;
                 }
 
-                iDebug = globals.iDebug;
                 string reqStr2;
                 if (globals.useSSL > 0)
                 {
@@ -2344,11 +2330,8 @@ namespace BrateTor
                     reqStr2 = readHeaders(stream);
                 }
 
-                iDebug = globals.iDebug;
                 strRequest = reqStr + reqStr2;
-                iDebug = globals.iDebug;
                 request = Request.GetRequest(strRequest);
-                iDebug = globals.iDebug;
 
                 if (request.URL.IndexOf("/aPrintServer/", 0, request.URL.Length) == -1)
                 {
@@ -2438,18 +2421,15 @@ namespace BrateTor
                 }
                 byte[] buffer = new byte[Int32.Parse(ContentLength)];                
                 int count = 0;
-                iDebug = globals.iDebug;
                 try
                 {                    
                     if (globals.useSSL > 0)
                     {
                         count = sslStream.Read(buffer, 0, buffer.Length);
-                        iDebug = globals.iDebug;
                     }
                     else
                     {
                         count = stream.Read(buffer, 0, buffer.Length);
-                        iDebug = globals.iDebug;
                     }
                     // The body may arrive in several reads.
                     while (count < buffer.Length)
@@ -2466,11 +2446,9 @@ namespace BrateTor
                     return 102;
                 }
                 json = Encoding.UTF8.GetString(buffer, 0, count);
-                iDebug = globals.iDebug;
                                                 
                 if (request.URL.IndexOf("checkPrintStatus", 0, request.URL.Length) == -1)
                 {
-                    iDebug = globals.iDebug;
                     try
                     {
                         iID = Int32.Parse(json.Substring(0, 5));
@@ -2478,22 +2456,18 @@ namespace BrateTor
                     }
                     catch (FormatException)
                     {
-                        iDebug = globals.iDebug;
                         Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(json);
                         
-                        iDebug = globals.iDebug;
                         if (data["id"] != null && data["id"].ToString().Length > 0)
                         {
                             iID = Convert.ToInt32(data["id"]);
                         }
                         
-                        iDebug = globals.iDebug;
                         if (data["dataToPrint"] != null && data["dataToPrint"].ToString().Length > 0)
                         {
                             receiptData = Convert.ToString(data["dataToPrint"]);
                         }
 
-                        iDebug = globals.iDebug;
                     }
                     catch (OverflowException e)
                     {
@@ -2505,17 +2479,14 @@ namespace BrateTor
 
                     queue.Enqueue(escpos.ESC_AT());                    
                     
-                    iDebug = globals.iDebug;
                     string[] commands = receiptData.Split(new string[] { "\x1B|" }, StringSplitOptions.None);
                     for (int i = 0; i < commands.Length; i++)
                     {
-                        iDebug = globals.iDebug;
                         if (commands[i].Length > 0)
                             dataParsingForCmd(commands[i]);
                     }
 
                     Newtonsoft.Json.Linq.JObject _json = new Newtonsoft.Json.Linq.JObject();
-                    iDebug = globals.iDebug;
                     if (!found)
                     {
                         _json.Add("RequestID", iID); ;
@@ -2525,7 +2496,6 @@ namespace BrateTor
                     }
                     else
                     {
-                        iDebug = globals.iDebug;
                         _json.Add("RequestID", iID);
                         _json.Add("ResponseID", iID);
                         int lparam;
@@ -2539,7 +2509,6 @@ namespace BrateTor
                                     byte[] mybytes = queue.Dequeue().ToArray();
                                     LKPrint.PrintData(mybytes, mybytes.Length);
                                 }
-                                iDebug = globals.iDebug;
                                 lparam = LKPrint.OutputCompletePrinting(10000);
                                 if (lparam == 0) break;
                                 switch (LKPrint.PrinterSts())
@@ -2613,7 +2582,6 @@ namespace BrateTor
                                 break;
                         }
                         
-                        iDebug = globals.iDebug;
 
                         if (parsingResult == 0)
                         {
@@ -2625,7 +2593,6 @@ namespace BrateTor
                         }
                     }
 
-                    iDebug = globals.iDebug;
                     // serialize the JSON object and encode it to UTF8 bytes
                     // _buffer 사용하지 말것-->충돌 발생함
                     buffer = Encoding.UTF8.GetBytes(_json.ToString());
@@ -2641,28 +2608,23 @@ namespace BrateTor
                     }
                     catch (FormatException)
                     {
-                        iDebug = globals.iDebug;
                         Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(json);
                         
-                        iDebug = globals.iDebug;
                         if (data["RequestID"] != null && data["RequestID"].ToString().Length > 0)
                         {
                             iRequestID = Convert.ToInt32(data["RequestID"]);
                         }
                         
-                        iDebug = globals.iDebug;
                         if (data["ResponseID"] != null && data["ResponseID"].ToString().Length > 0)
                         {
                             iResponseID = Convert.ToInt32(data["ResponseID"]);
                         }
                         
-                        iDebug = globals.iDebug;
                         if (data["Timeout"] != null && data["Timeout"].ToString().Length > 0)
                         {
                             int iTimeout = Convert.ToInt32(data["Timeout"]);
                         }
                         
-                        iDebug = globals.iDebug;
                     }
                     catch (OverflowException e)
                     {                        
@@ -2727,8 +2689,7 @@ namespace BrateTor
                 reqBuilder.Append(string.Format("\r\n"));
 
                 // send output
-                iDebug = globals.iDebug;
-                if (iDebug > 0) Console.WriteLine("Start SendResponse *****************************************");                               
+                if (globals.iDebug > 0) Console.WriteLine("Start SendResponse *****************************************");                               
                 try
                 {
                     if (globals.useSSL > 0)
@@ -2747,8 +2708,7 @@ namespace BrateTor
                     return 0;
                 }
                
-                iDebug = globals.iDebug;
-                if (iDebug > 0) Console.WriteLine("End SendResponse *****************************************");
+                if (globals.iDebug > 0) Console.WriteLine("End SendResponse *****************************************");
 
                 if (globals.useMultiPrinter > 0)
                 {
@@ -2767,7 +2727,7 @@ namespace BrateTor
                 try
                 {
                     bool isWebSocket = false;
-                    if (iDebug > 0) Console.WriteLine("============================================\n");
+                    if (globals.iDebug > 0) Console.WriteLine("============================================\n");
                     string[] tokens = strRequest.Split(new string[] { " ", "\r\n", "\r", "\n" }, StringSplitOptions.None);
                     for (int i = 0; i < tokens.Length; i++)
                     {
@@ -2776,9 +2736,9 @@ namespace BrateTor
                             isWebSocket = true;
                             break;
                         }
-                        if (iDebug > 0) Console.WriteLine("WS::Token parsing : {0}={1}", i, tokens[i]);
+                        if (globals.iDebug > 0) Console.WriteLine("WS::Token parsing : {0}={1}", i, tokens[i]);
                     }
-                    if (iDebug > 0) Console.WriteLine("============================================\n");
+                    if (globals.iDebug > 0) Console.WriteLine("============================================\n");
 
                     if (isWebSocket)
                     {
@@ -2788,7 +2748,6 @@ namespace BrateTor
                                    .Replace("\r", "").Split('\n')[0] // dGhlIHNhbXBsZSBub25jZQ== 
                                    .Trim();
                         
-                        iDebug = globals.iDebug;
                         string strHandShake = AcceptKey(ref strAccept1);
                         string strSwitchingProtocols =
                                       "HTTP/1.1 101 Switching Protocols" + crlf
@@ -2797,7 +2756,6 @@ namespace BrateTor
                                     + "Sec-WebSocket-Accept: " + strHandShake + crlf + crlf;
 
                         //last cr+lf mean end of headers and beginning of raw data
-                        iDebug = globals.iDebug;
 
                         // We can send as many "send" as we want. Each send represents 
                         // a websocket message in a frame. To make sure this requirement 
@@ -2810,10 +2768,8 @@ namespace BrateTor
                         if (globals.useSSL > 0)
                         {
                             byte[] msg = Encoding.UTF8.GetBytes(strSwitchingProtocols);
-                            iDebug = globals.iDebug;
                             sslStream.Write(msg);                            
-                            iDebug = globals.iDebug;
-                            if (iDebug > 0)
+                            if (globals.iDebug > 0)
                             {
                                 bool bValid = sslStream.IsAuthenticated;
                                 bool iValid = sslStream.IsServer;
@@ -2824,11 +2780,8 @@ namespace BrateTor
                             int nIndex = 0;
 
                                 int _start = sslStream.Read(_headerBuffer, 0, headerLength);
-                                iDebug = globals.iDebug;
                                 int headLength = GetHeaderLength(0);
-                                iDebug = globals.iDebug;
                                 int _start2 = sslStream.Read(_headerBuffer, headerLength, headLength - headerLength);
-                                iDebug = globals.iDebug;
 
 
                             StringBuilder _builder = new StringBuilder((_start + _start2) * 2);
@@ -2836,12 +2789,10 @@ namespace BrateTor
                             {
                                 _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                             }
-                            iDebug = globals.iDebug;
 
                             byte second = _headerBuffer[1];
                             bool masked = (second & 0x80) >= 128;
                             int length = masked ? second - 128 : second;
-                            iDebug = globals.iDebug;
                             if (masked)
                             {
                                 headLength = headLength - 4;
@@ -2849,7 +2800,6 @@ namespace BrateTor
                                 {
                                     _maskKey[dataoffset + i] = _headerBuffer[dataoffset + i + headLength];
                                 }
-                                iDebug = globals.iDebug;
                             }
                             StringBuilder _builder2 = new StringBuilder(headLength * 2);
                             for (int i = 0; i < headLength; i++)
@@ -2866,7 +2816,6 @@ namespace BrateTor
                             {
                                 length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                             }
-                            iDebug = globals.iDebug;
                             if (length < 0 || length > _buffer1.Length)
                             {
                                 throw new InvalidDataException("Frame length is out of range");
@@ -2878,21 +2827,17 @@ namespace BrateTor
                             while (readOffset < length)
                             {
                                 read = 0;
-                                iDebug = globals.iDebug;
                                 read = sslStream.Read(data, 0, length - readOffset);
-                                iDebug = globals.iDebug;
                                 if (read <= 0)
                                     throw new EndOfStreamException();
                                 //Append newly received data into the buffer
                                 Array.Copy(data, 0, _buffer1, readOffset, read);
                                 readOffset += read;
-                                iDebug = globals.iDebug;
                                 _builder = new StringBuilder(readOffset * 2);
                                 for (int i = 0; i < readOffset; i++)
                                 {
                                     _builder.Append(_buffer1[i].ToString("x2"));
                                 }
-                                iDebug = globals.iDebug;
                             }
 
                             _builder = new StringBuilder(readOffset * 2);
@@ -2900,7 +2845,6 @@ namespace BrateTor
                             {
                                 _builder.Append(_buffer1[i].ToString("x2"));
                             }
-                            iDebug = globals.iDebug;
 
                             int m = 0;
                             for (int i = 0; i < readOffset; i++)
@@ -2914,7 +2858,6 @@ namespace BrateTor
                             {
                                 _builder.Append(_buffer1[i].ToString("x2"));
                             }
-                            iDebug = globals.iDebug;
                             strAccept = Encoding.UTF8.GetString(_buffer1, 0, readOffset);
 
                             if ((_headerBuffer[0] & 0x80) == 0)
@@ -2924,23 +2867,18 @@ namespace BrateTor
                                     _start = sslStream.Read(_headerBuffer, 0, headerLength);
                                     if (_start <= 0)
                                         throw new EndOfStreamException();
-                                    iDebug = globals.iDebug;
                                     headLength = GetHeaderLength(0);
-                                    iDebug = globals.iDebug;
                                     _start2 = sslStream.Read(_headerBuffer, headerLength, headLength - headerLength);
-                                    iDebug = globals.iDebug;
 
                                     _builder = new StringBuilder((_start + _start2) * 2);
                                     for (nIndex = 0; nIndex < _start + _start2; nIndex++)
                                     {
                                         _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                                     }
-                                    iDebug = globals.iDebug;
 
                                     second = _headerBuffer[1];
                                     masked = (second & 0x80) >= 128;
                                     length = masked ? second - 128 : second;
-                                    iDebug = globals.iDebug;
                                     if (masked)
                                     {
                                         headLength = headLength - 4;
@@ -2948,7 +2886,6 @@ namespace BrateTor
                                         {
                                             _maskKey[dataoffset + i] = _headerBuffer[dataoffset + i + headLength];
                                         }
-                                        iDebug = globals.iDebug;
                                     }
 
                                     _builder2 = new StringBuilder(headLength * 2);
@@ -2967,7 +2904,6 @@ namespace BrateTor
                                         length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                                     }
 
-                                    iDebug = globals.iDebug;
                                     if (length < 0 || length > _buffer1.Length)
                                     {
                                         throw new InvalidDataException("Frame length is out of range");
@@ -2980,21 +2916,18 @@ namespace BrateTor
                                     {
                                         read = 0;                                        
                                         read = sslStream.Read(data, 0, length - readOffset);
-                                        iDebug = globals.iDebug;
                                         if (read <= 0)
                                             throw new EndOfStreamException();
                                         
                                         //Append newly received data into the buffer
                                         Array.Copy(data, 0, _buffer1, readOffset, read);
                                         readOffset += read;
-                                        iDebug = globals.iDebug;
 
                                         _builder = new StringBuilder(readOffset * 2);
                                         for (int i = 0; i < readOffset; i++)
                                         {
                                             _builder.Append(_buffer1[i].ToString("x2"));
                                         }
-                                        iDebug = globals.iDebug;
                                     }
 
                                     _builder = new StringBuilder(readOffset * 2);
@@ -3002,7 +2935,6 @@ namespace BrateTor
                                     {
                                         _builder.Append(_buffer1[i].ToString("x2"));
                                     }
-                                    iDebug = globals.iDebug;
 
                                     m = 0;
                                     for (int i = 0; i < readOffset; i++)
@@ -3016,7 +2948,6 @@ namespace BrateTor
                                     {
                                         _builder.Append(_buffer1[i].ToString("x2"));
                                     }
-                                    iDebug = globals.iDebug;
 
                                     strAccept += Encoding.UTF8.GetString(_buffer1, 0, readOffset);
                                 } while ((_headerBuffer[0] & 0x80) <= 0);
@@ -3031,7 +2962,6 @@ namespace BrateTor
                             
                             byte[] btTemp1 = new byte[14];
                             int _start1 = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
-                            iDebug = globals.iDebug;
                             
                             if (_start1 == headerLength)
                             {
@@ -3040,10 +2970,8 @@ namespace BrateTor
                             }
                             
                             int headLength = GetHeaderLength(0);
-                            iDebug = globals.iDebug;
                             
                             int _start3 = client.Client.Receive(btTemp1, headLength - headerLength, SocketFlags.None);
-                            iDebug = globals.iDebug;
                             if (_start3 == headLength - headerLength)
                             {
                                 Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start3);
@@ -3055,12 +2983,10 @@ namespace BrateTor
                             {
                                 _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                             }
-                            iDebug = globals.iDebug;
 
                             byte second = _headerBuffer[1];
                             bool masked = (second & 0x80) >= 128;
                             int length = masked ? second - 128 : second;
-                            iDebug = globals.iDebug;
                             if (masked)
                             {
                                 headLength = headLength - 4;
@@ -3068,7 +2994,6 @@ namespace BrateTor
                                 {
                                     _maskKey[i] = _headerBuffer[i + headLength];
                                 }
-                                iDebug = globals.iDebug;
                             }
 
                             StringBuilder _builder2 = new StringBuilder(headLength * 2);
@@ -3086,7 +3011,6 @@ namespace BrateTor
                             {
                                 length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                             }
-                            iDebug = globals.iDebug;
                             if (length < 0 || length > _buffer1.Length)
                             {
                                 throw new InvalidDataException("Frame length is out of range");
@@ -3094,7 +3018,6 @@ namespace BrateTor
                             int dataRead = 0;
                             byte[] btTemp2 = new byte[length];
                             int _start2 = client.Client.Receive(btTemp2, length, SocketFlags.None);
-                            iDebug = globals.iDebug;
                             while (_start2 > 0 && _start2 < length)
                             {
                                 int more = client.Client.Receive(btTemp2, _start2, length - _start2, SocketFlags.None);
@@ -3113,7 +3036,6 @@ namespace BrateTor
                             {
                                 _builder3.Append(_buffer1[i].ToString("x2"));
                             }
-                            iDebug = globals.iDebug;
 
                             int m = 0;
                             for (int i = 0; i < _start2; i++)
@@ -3127,7 +3049,6 @@ namespace BrateTor
                             {
                                 _builder4.Append(_buffer1[i].ToString("x2"));
                             }
-                            iDebug = globals.iDebug;
 
                             strAccept = Encoding.UTF8.GetString(_buffer1, 0, _start2);
 
@@ -3140,7 +3061,6 @@ namespace BrateTor
                                     _start1 = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
                                     if (_start1 <= 0)
                                         throw new EndOfStreamException();
-                                    iDebug = globals.iDebug;
                                     if (_start1 == headerLength)
                                     {
                                         Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start1);
@@ -3148,10 +3068,8 @@ namespace BrateTor
                                     }
 
                                     headLength = GetHeaderLength(0);
-                                    iDebug = globals.iDebug;
                                     
                                     _start3 = client.Client.Receive(btTemp1, headLength - headerLength, SocketFlags.None);
-                                    iDebug = globals.iDebug;
                                     if (_start3 == headLength - headerLength)
                                     {
                                         Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start3);
@@ -3163,12 +3081,10 @@ namespace BrateTor
                                     {
                                         _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                                     }
-                                    iDebug = globals.iDebug;
 
                                     second = _headerBuffer[1];
                                     masked = (second & 0x80) >= 128;
                                     length = masked ? second - 128 : second;
-                                    iDebug = globals.iDebug;
                                     
                                     if (masked)
                                     {
@@ -3177,7 +3093,6 @@ namespace BrateTor
                                         {
                                             _maskKey[i] = _headerBuffer[i + headLength];                                            
                                         }
-                                        iDebug = globals.iDebug;
                                     }
                                     
                                     _builder2 = new StringBuilder(headLength * 2);
@@ -3195,7 +3110,6 @@ namespace BrateTor
                                     {
                                         length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                                     }
-                                    iDebug = globals.iDebug;
 
                                     if (length < 0 || length > _buffer1.Length)
                                     {
@@ -3204,7 +3118,6 @@ namespace BrateTor
                                     dataRead = 0;
                                     btTemp2 = new byte[length];
                                     _start2 = client.Client.Receive(btTemp2, length, SocketFlags.None);
-                                    iDebug = globals.iDebug;
                                     while (_start2 > 0 && _start2 < length)
                                     {
                                         int more = client.Client.Receive(btTemp2, _start2, length - _start2, SocketFlags.None);
@@ -3223,7 +3136,6 @@ namespace BrateTor
                                     {
                                         _builder3.Append(_buffer1[i].ToString("x2"));
                                     }
-                                    iDebug = globals.iDebug;
 
                                     m = 0;
                                     for (int i = 0; i < _start2; i++)
@@ -3237,7 +3149,6 @@ namespace BrateTor
                                     {
                                         _builder4.Append(_buffer1[i].ToString("x2"));
                                     }
-                                    iDebug = globals.iDebug;
 
                                     strAccept += Encoding.UTF8.GetString(_buffer1, 0, _start2);
                                     if ((_headerBuffer[0] & 0x80) > 0) // last Frame
@@ -3249,14 +3160,12 @@ namespace BrateTor
                                         continue;
                                     }
                                 } while (true);
-                                    iDebug = globals.iDebug;
                             }
 
                         }
 
                         if (request.URL.IndexOf("checkPrintStatus", 0, request.URL.Length) == -1)
                         {
-                            iDebug = globals.iDebug;
                             try
                             {
                                 iID = Int32.Parse(strAccept.Substring(0, 5));
@@ -3264,22 +3173,18 @@ namespace BrateTor
                             }
                             catch (FormatException)
                             {
-                                iDebug = globals.iDebug;
                                 Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(strAccept);
 
-                                iDebug = globals.iDebug;
                                 if (data["id"] != null && data["id"].ToString().Length > 0)
                                 {
                                     iID = Convert.ToInt32(data["id"]);
                                 }
 
-                                iDebug = globals.iDebug;
                                 if (data["dataToPrint"] != null && data["dataToPrint"].ToString().Length > 0)
                                 {
                                     receiptData = Convert.ToString(data["dataToPrint"]);
                                 }
 
-                                iDebug = globals.iDebug;
                             }
                             catch (OverflowException)
                             {                               
@@ -3289,17 +3194,14 @@ namespace BrateTor
 
                             queue.Enqueue(escpos.ESC_AT());
 
-                            iDebug = globals.iDebug;
                             string[] commands = receiptData.Split(new string[] { "\x1B|" }, StringSplitOptions.None);
                             for (int i = 0; i < commands.Length; i++)
                             {
-                                iDebug = globals.iDebug;
                                 if (commands[i].Length > 0)
                                     dataParsingForCmd(commands[i]);
                             }
                             
                             Newtonsoft.Json.Linq.JObject _json = new Newtonsoft.Json.Linq.JObject();
-                            iDebug = globals.iDebug;
                             
                             if (!found)
                             {
@@ -3310,7 +3212,6 @@ namespace BrateTor
                             }
                             else
                             {
-                                iDebug = globals.iDebug;
                                 _json.Add("RequestID", iID);
                                 _json.Add("ResponseID", iID);
                                 int lparam;
@@ -3318,7 +3219,6 @@ namespace BrateTor
                                 switch (lparam)
                                 {
                                     case 2:   // Success                                        
-                                        iDebug = globals.iDebug;
                                         printerStatus = "ready";
                                         while (queue.Count > 0)
                                         {
@@ -3353,7 +3253,7 @@ namespace BrateTor
                                         while (queue.Count > 0)
                                         {
                                             byte[] mybytes = queue.Dequeue().ToArray();
-                                            if (iDebug > 0) Console.WriteLine(mybytes.ToString());                                            
+                                            if (globals.iDebug > 0) Console.WriteLine(mybytes.ToString());                                            
                                             LKPrint.PrintData(mybytes, mybytes.Length);
                                         }
                                         
@@ -3398,7 +3298,6 @@ namespace BrateTor
                                         break;
                                 }
 
-                                iDebug = globals.iDebug;
 
                                 if (parsingResult == 0)
                                 {
@@ -3410,7 +3309,6 @@ namespace BrateTor
                                 }
                             }
 
-                            iDebug = globals.iDebug;
                             try
                             {
                                 if (globals.useSSL > 0)
@@ -3428,7 +3326,6 @@ namespace BrateTor
                                 return 0;
                             }
                         }
-                        iDebug = globals.iDebug;
                     }
                     if (globals.useMultiPrinter > 0)
                     {
@@ -3442,7 +3339,6 @@ namespace BrateTor
                 }
                 catch (Exception e)
                 {
-                    iDebug = globals.iDebug;
                     PassErrorMsg = e.Message;
                     return 101;
                 }
