@@ -93,9 +93,6 @@ namespace BrateTor
             try
             {
                 request = streamReadLineSSL(stream);
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (request == null)
                     return null;
@@ -120,10 +117,6 @@ namespace BrateTor
             {
                 while ((line = streamReadLineSSL(stream)) != null)
                 {
-                    if (globals.iDebug > 0)
-                    {
-                    }
-
                     if (line.Equals(""))
                         return headerstr.ToString();
 
@@ -210,9 +203,6 @@ namespace BrateTor
             try
             {
                 request = streamReadLine(stream);
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (request == null)
                     return null;
@@ -240,10 +230,6 @@ namespace BrateTor
             {
                 while ((line = streamReadLine(stream)) != null)
                 {
-                    if (globals.iDebug > 0)
-                    {
-                    }
-
                     if (line.Equals(""))
                         return headerstr.ToString();
 
@@ -314,9 +300,6 @@ namespace BrateTor
                 int dataLength = 0;
                 int totalLength = 0;
                 int keyIndex = 0;
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (b - 128 <= 125)
                 {
@@ -338,9 +321,6 @@ namespace BrateTor
                     keyIndex = 10;
                     totalLength = dataLength + 14;
                 }
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (totalLength > length)
                     throw new Exception("The buffer length is small than the data length");
@@ -353,9 +333,6 @@ namespace BrateTor
                 {
                     buffer[i] = (byte)(buffer[i] ^ key[count % 4]);
                     count++;
-                }
-                if (globals.iDebug > 0)
-                {
                 }
 
                 if (dataLength < 1)
@@ -505,10 +482,6 @@ namespace BrateTor
                 msBase64.Write(arrayByteBase64, 0, arrayByteBase64.Length);
                 System.Drawing.Image fromStream = System.Drawing.Image.FromStream(msBase64, true);
 
-                if (globals.iDebug > 0)
-                {
-                }
-
                 iDivisor = iSize;
                 if (iDivisor < 0)
                     iDivisor = 0;
@@ -527,40 +500,25 @@ namespace BrateTor
                         bresize = new Bitmap(fromStream, fromStream.Width * 2, fromStream.Height * 2);
                         break;
                     default:
-                        if (globals.iDebug > 0)
-                        {
-                        }
                         System.Drawing.Image newQr = resizeImage(fromStream, iSize);
                         bresize = new Bitmap(newQr);
                         newQr.Dispose();
                         break;
                 }
                 fromStream.Dispose();
-                if (globals.iDebug > 0)
-                {
-                }
                 using (Bitmap bmp = Process(bresize, Color.White))
                 {
                     bresize.Dispose();
-                    if (globals.iDebug > 0)
-                    {
-                    }
                     // Graphic part
                     int bmpByteLen = (bmp.Width / 8);
                     if ((bmp.Width % 8) != 0)
                         bmpByteLen++;
 
                     int iBader = bmpByteLen * bmp.Height;
-                    if (globals.iDebug > 0)
-                    {
-                    }
                     var command = "^GFB," + iBader + "," + iBader + "," + bmpByteLen + ",";
                     Byte[] head = System.Text.Encoding.UTF8.GetBytes(command);
                     Byte[] image = new Byte[bmpByteLen * bmp.Height];
                     int imgIdx = 0;
-                    if (globals.iDebug > 0)
-                    {
-                    }
                     for (int index2 = 0; index2 < bmp.Height; ++index2)
                     {
                         for (int index1 = 0; index1 < bmpByteLen; ++index1)
@@ -587,19 +545,10 @@ namespace BrateTor
                             image[imgIdx++] = byteGroup;
                         }
                     }
-                    if (globals.iDebug > 0)
-                    {
-                    }                    
 
                     ZPLPRINT.PrintData(head, head.Length);
-                    if (globals.iDebug > 0)
-                    {
-                    }                    
 
                     ZPLPRINT.PrintData(image, image.Length);
-                    if (globals.iDebug > 0)
-                    {
-                    }                    
 
                     bmp.Dispose();
                 }
@@ -737,13 +686,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -786,13 +728,6 @@ namespace BrateTor
                         }
                         DarkValue = value;
                         i = j;
-                        if (i + 1 != iMlen)
-                        {
-                            String remainStr = mStr.Substring(i);
-                            if (globals.iDebug > 0)
-                            {
-                            }
-                        }
                     }
                 }
 
@@ -834,13 +769,6 @@ namespace BrateTor
                         }
                         Speed = value;
                         i = j;
-                        if (i + 1 != iMlen)
-                        {
-                            String remainStr = mStr.Substring(i);
-                            if (globals.iDebug > 0)
-                            {
-                            }
-                        }
                     }
                 }
 
@@ -882,13 +810,6 @@ namespace BrateTor
                         }
                         Font = value;
                         i = j;
-                        if (i + 1 != iMlen)
-                        {
-                            String remainStr = mStr.Substring(i);
-                            if (globals.iDebug > 0)
-                            {
-                            }
-                        }
                     }
                 }
 
@@ -938,13 +859,6 @@ namespace BrateTor
                                 case 'd': { data = mStr.Substring(i + 1, value); i += value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1000,13 +914,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -1049,14 +956,6 @@ namespace BrateTor
                         }
                         copy = value;
                         i = j;
-
-                        if (i + 1 != iMlen)
-                        {
-                            String remainStr = mStr.Substring(i);
-                            if (globals.iDebug > 0)
-                            {
-                            }
-                        }
                     }
                 }
 
@@ -1112,13 +1011,6 @@ namespace BrateTor
                                 case 'd': { data = mStr.Substring(i + 1, value); i += value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1180,13 +1072,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -1235,13 +1120,6 @@ namespace BrateTor
                                 case 'd': { data = mStr.Substring(i + 1, value); i += value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1299,13 +1177,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -1360,14 +1231,8 @@ namespace BrateTor
                                 case 'y': { y = temp; break; }
                                 case 's': { size = temp; break; }
                                 case 'd':
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
                                     image = mStr.Substring(i + 1, temp);
 
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
                                     int ret = 0;
                                     if (image.StartsWith("data:image/png;base64,"))
                                     {
@@ -1417,9 +1282,6 @@ namespace BrateTor
                             if (i + 1 != iMlen)
                             {
                                 value = mStr.Substring(i + 1);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1483,13 +1345,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -1548,13 +1403,6 @@ namespace BrateTor
                                 case 'd': { data = mStr.Substring(i + 1, value); i += value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1617,16 +1465,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
-                            else if (globals.iDebug > 0)
-                            {
-                            }
 
                         }
                     }
@@ -1676,13 +1514,6 @@ namespace BrateTor
                                 case 'd': { product = mStr.Substring(i + 1, value); i += value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1739,13 +1570,6 @@ namespace BrateTor
                                 case 't': { border = value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -1810,14 +1634,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -1881,13 +1697,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -1936,13 +1745,6 @@ namespace BrateTor
                                 case 'd': { image = mStr.Substring(i + 1, value); i += value; break; }
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -2006,13 +1808,6 @@ namespace BrateTor
                                     break;
                                 default:
                                     break;
-                            }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
                             }
                         }
                     }
@@ -2104,14 +1899,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -2195,14 +1982,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -2255,13 +2034,6 @@ namespace BrateTor
                                 default:
                                     break;
                             }
-                            if (i + 1 != iMlen)
-                            {
-                                String remainStr = mStr.Substring(i);
-                                if (globals.iDebug > 0)
-                                {
-                                }
-                            }
                         }
                     }
                 }
@@ -2304,64 +2076,36 @@ namespace BrateTor
                             {
                                 case 'B':           // setBarcodeField
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         setBarcodeField(str.Substring(2));
                                         break;
                                     }
                                 case 'D':           // setDarkness:
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         setDarkness(str.Substring(2));
                                         break;
                                     }
                                 case 'F':           // setInternationalFont
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         setInternationalFont(str.Substring(2));
                                         break;
                                     }
                                 case 'G':           // downloadGraphic
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         downloadGraphic(str.Substring(2));
                                         break;
                                     }
                                 case 'L':           // startPage
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         ZPLPRINT.startPage();
                                         break;
                                     }
                                 case 'P':            // setupPrinter:
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         setupPrinter(str.Substring(2));
                                         break;
                                     }
                                 case 'S':        // setSpeed:
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         setSpeed(str.Substring(2));
                                         break;
                                     }
@@ -2372,10 +2116,6 @@ namespace BrateTor
                         case 'e':       // End
                             if (n == 'P')  // endPage:
                             {
-                                if (globals.iDebug > 0)
-                                {
-                                }
-
                                 endPage(str.Substring(2));
                             }
                             break;
@@ -2384,82 +2124,46 @@ namespace BrateTor
                             {
                                 case 'B':   // printBarcode
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printBarcode(str.Substring(2));
                                         break;
                                     }
                                 case 'D':   // printDataMatrix
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printDataMatrix(str.Substring(2));
                                         break;
                                     }
                                 case 'F':   // printFile
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printFile(str.Substring(2));
                                         break;
                                     }
                                 case 'G':   // printGraphic
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printGraphic(str.Substring(2));
                                         break;
                                     }
                                 case 'I':   // printBitmap
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printBitmap(str.Substring(2));
                                         break;
                                     }
                                 case 'P':   // printPDF417
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printPDF417(str.Substring(2));
                                         break;
                                     }
                                 case 'Q':   // printQRCode
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printQRCode(str.Substring(2));
                                         break;
                                     }
                                 case 'T':   // printText
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printText(str.Substring(2));
                                         break;
                                     }
                                 case 'U':   // userString
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         userString(str.Substring(2));
                                         break;
                                     }
@@ -2476,64 +2180,36 @@ namespace BrateTor
                                     break;
                                 case 'C':   // printCircle
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printCircle(str.Substring(2));
                                         break;
                                     }
                                 case 'D':   // printDiagonalLine
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printDiagonalLine(str.Substring(2));
                                         break;
                                     }
                                 case 'E':   //  printEllipse
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printEllipse(str.Substring(2));
                                         break;
                                     }
                                 case 'G':  //  deleteGraphic
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         deleteGraphic(str.Substring(2));
                                         break;
                                     }
                                 case 'R':   // printRectangle
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printRectangle(str.Substring(2));
                                         break;
                                     }
                                 case 'T':   //  printTTF
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printTTF(str.Substring(2));
                                         break;
                                     }
                                 case 'A':   //  printTtfAlign
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
-
                                         printTtfAlign(str.Substring(2));
                                         break;
                                     }
@@ -2545,10 +2221,6 @@ namespace BrateTor
                         case 'w':       // Write
                             if (n == 'R')        // writeRfidData
                             {
-                                if (globals.iDebug > 0)
-                                {
-                                }
-
                                 writeRfidData(str.Substring(2));
                                 bRfidSet = true;
                             }
@@ -2756,9 +2428,6 @@ namespace BrateTor
                 {
                     value += string.Format("{0:X2}", h);
                 }
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (_headerBuffer == null || _headerBuffer.Length < offset + 2)
                 {
@@ -2767,9 +2436,6 @@ namespace BrateTor
                 b = _headerBuffer[offset + 1];
                 maskEnabled = b >= 128u;
                 payloadLength = (int)(maskEnabled ? (b - 128u) : b);
-                if (globals.iDebug > 0)
-                {
-                }
                 if (payloadLength <= 125)
                 {
                     return ((maskEnabled) ? 6 : 2);// standard header length
@@ -2821,14 +2487,6 @@ namespace BrateTor
             long portHandle = 0;
             int iPrinterIndex = 0;
 
-            if (globals.iDebug > 0)
-            {
-            }
-
-            if (globals.iDebug > 0)
-            {
-            }
-
             try
             {
                 // 프로토콜
@@ -2837,10 +2495,6 @@ namespace BrateTor
                     sslStream = new SslStream(client.GetStream(), false);
                     try
                     {
-                        if (globals.iDebug > 0)
-                        {
-                        }
-
                         // Check certificate!
                         sslStream.AuthenticateAsServer(globals.serverCertificate,
                             clientCertificateRequired: false, enabledSslProtocols: SslProtocols.Tls12, checkCertificateRevocation: false);
@@ -2888,9 +2542,6 @@ namespace BrateTor
                 // read the header first line.
                 String sRequest = string.Empty;
 
-                if (globals.iDebug > 0)
-                {
-                }
                 // Use a SslString
                 if (globals.useSSL > 0)
                 {
@@ -2906,9 +2557,6 @@ namespace BrateTor
                 }  
                 
                 String sHeader = string.Empty;
-                if (globals.iDebug > 0)
-                {
-                }
 
                 // read the header.
                 if (globals.useSSL > 0)
@@ -2920,20 +2568,10 @@ namespace BrateTor
                     sHeader = this.readHeaders(inStream);
                 }
 
-                if (globals.iDebug > 0)
-                {
-                }
-
                 strRequest = sRequest + sHeader;
-                if (globals.iDebug > 0)
-                {
-                }
 
                 //get header data.
                 request = Request.GetRequest(strRequest);
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (request.URL.IndexOf("/aPrintServer/", 0, request.URL.Length) == -1)
                 {
@@ -3030,25 +2668,16 @@ namespace BrateTor
                 byte[] src;
 
                 int bytes = 0;
-                if (globals.iDebug > 0)
-                {
-                }
                 try
                 {
                     //파일을 받아옴, bytes에는 받아온 파일의 크기가 저장됨
                     if (globals.useSSL > 0)
                     {
                         bytes = sslStream.Read(buf, 0, buf.Length);
-                        if (globals.iDebug > 0)
-                        {
-                        }
                     }
                     else
                     {
                         bytes = inStream.Read(buf, 0, buf.Length);
-                        if (globals.iDebug > 0)
-                        {
-                        }   
                     }
                     // The body may arrive in several reads.
                     while (bytes < buf.Length)
@@ -3066,9 +2695,6 @@ namespace BrateTor
                 }
 
                 data = System.Text.Encoding.UTF8.GetString(buf, 0, bytes);
-                if (globals.iDebug > 0)
-                {
-                }
 
                 if (request.URL.IndexOf("checkPrintStatus", 0, request.URL.Length) == -1)
                 {
@@ -3105,9 +2731,6 @@ namespace BrateTor
                     bRfidSet = false;
                     for (int i = 0; i < msg.Length; i++)
                     {
-                        if (globals.iDebug > 0)
-                        {
-                        }
                         if (msg[i].Length > 0)
                         {
                             dataParsingForZplCmd(msg[i]);
@@ -3503,10 +3126,6 @@ namespace BrateTor
                               .Replace("\r", "").Split('\n')[0]  // dGhlIHNhbXBsZSBub25jZQ==
                               .Trim();
                               
-                        if (globals.iDebug > 0)
-                        {
-                        }
-
                         string acceptKey = AcceptKey(ref key);                        
 
                         // reply header for response!
@@ -3515,16 +3134,9 @@ namespace BrateTor
                               + "Connection: Upgrade" + nr
                               + "Sec-WebSocket-Accept: " + acceptKey + nr + nr;
 
-                        if (globals.iDebug > 0)
-                        {
-                        }
-
                         int i = 0;
                         if (globals.useSSL > 0)
                         {
-                            if (globals.iDebug > 0)
-                            {
-                            }
                             sslStream.Write(System.Text.Encoding.UTF8.GetBytes(sendBackHeader));
                             // 클라이언트에게 보낼 유니코드 한글을 UTF-8로 변환하는거에요. 
                             // 만약 ASCII 해버리면 한글은 ?문자가 떠요 
@@ -3534,20 +3146,9 @@ namespace BrateTor
 
                             int byteLen = sslStream.Read(_headerBuffer, 0, header_length); // get real header
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
-
                             int realHeaderLen = GetHeaderLength(0);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             int byteLen2 = sslStream.Read(_headerBuffer, header_length, realHeaderLen - header_length); // read real header
-
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             StringBuilder headerDumpData = new StringBuilder((byteLen + byteLen2) * 2);
 
@@ -3556,17 +3157,10 @@ namespace BrateTor
                                 headerDumpData.Append(_headerBuffer[i].ToString("x2"));
                             }
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
-
                             byte payloadInformation = _headerBuffer[1];
 
                             bool maskEnabled = payloadInformation >= 128;
                             int payloadLength = (int)(maskEnabled ? (payloadInformation - 128u) : payloadInformation);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             //Client's encoding information will be applied when the length header part is excluded.
                             if (maskEnabled)
@@ -3575,9 +3169,6 @@ namespace BrateTor
                                 for (i = 0; i < 4; i++)
                                 {
                                     _maskKey[header_byte_count + i] = _headerBuffer[header_byte_count + i + realHeaderLen];
-                                }
-                                if (globals.iDebug > 0)
-                                {
                                 }
                             }
 
@@ -3588,9 +3179,6 @@ namespace BrateTor
                             }
 
                             payloadLength = GetPayloadLength(payloadLength, dataBuffer.Length);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             // TCP 패킷의 네트워크 전송 특성 상,서버에서 클라이언트로 한 번에 보낸 패킷이 실제로 한 번에 도달하는 것을 보장하지 않습니다.
                             // The read function can receive another number of bytes much smaller or larger than that.
@@ -3602,16 +3190,9 @@ namespace BrateTor
                             byte[] rcvMinBuf = new byte[payloadLength];
                             while (remainDataCnt < payloadLength)
                             {
-                                if (globals.iDebug > 0)
-                                {
-                                }
-
                                 perSize = sslStream.Read(rcvMinBuf, 0, payloadLength - remainDataCnt);
                                 if (perSize <= 0)
                                     throw new EndOfStreamException();
-                                if (globals.iDebug > 0)
-                                {
-                                }
                                 Array.Copy(rcvMinBuf, 0, dataBuffer, remainDataCnt, perSize);
                                 remainDataCnt += perSize;
                             }
@@ -3620,10 +3201,6 @@ namespace BrateTor
                             for (i = 0; i < remainDataCnt; i++)
                             {
                                 realDataDumpData.Append(dataBuffer[i].ToString("x2"));
-                            }
-
-                            if (globals.iDebug > 0)
-                            {
                             }
 
                             int maskingOffset = 0;
@@ -3643,14 +3220,7 @@ namespace BrateTor
                                 realDataDumpData2.Append(dataBuffer[i].ToString("x2"));
                             }
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
-
                             data = System.Text.Encoding.UTF8.GetString(dataBuffer, 0, remainDataCnt);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             // wait for the rest of the packet.
                             if ((_headerBuffer[0] & 128) == 0)
@@ -3660,19 +3230,10 @@ namespace BrateTor
                                     byteLen = sslStream.Read(_headerBuffer, 0, header_length); // get real header
                                     if (byteLen <= 0)
                                         throw new EndOfStreamException();
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
 
                                     realHeaderLen = GetHeaderLength(0);
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
 
                                     byteLen2 = sslStream.Read(_headerBuffer, header_length, realHeaderLen - header_length); // read real header
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
 
                                     headerDumpData = new StringBuilder((byteLen + byteLen2) * 2);
 
@@ -3681,15 +3242,9 @@ namespace BrateTor
                                         headerDumpData.Append(_headerBuffer[i].ToString("x2"));
                                     }
 
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
                                     payloadInformation = _headerBuffer[1];
                                     maskEnabled = payloadInformation >= 128;
                                     payloadLength = (int)(maskEnabled ? (payloadInformation - 128u) : payloadInformation);
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
 
                                     //Client's encoding information will be applied when the length header part is excluded.
                                     if (maskEnabled)
@@ -3698,9 +3253,6 @@ namespace BrateTor
                                         for (i = 0; i < 4; i++)
                                         {
                                             _maskKey[header_byte_count + i] = _headerBuffer[header_byte_count + i + realHeaderLen];
-                                        }
-                                        if (globals.iDebug > 0)
-                                        {
                                         }
                                     }
 
@@ -3711,9 +3263,6 @@ namespace BrateTor
                                     }
 
                                     payloadLength = GetPayloadLength(payloadLength, dataBuffer.Length);
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
                                     remainDataCnt = 0;
 
                                     if (rcvMinBuf.Length < payloadLength)
@@ -3726,24 +3275,14 @@ namespace BrateTor
                                         perSize = sslStream.Read(rcvMinBuf, 0, payloadLength - remainDataCnt);
                                         if (perSize <= 0)
                                             throw new EndOfStreamException();
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
                                         Array.Copy(rcvMinBuf, 0, dataBuffer, remainDataCnt, perSize);
                                         remainDataCnt += perSize;
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
                                     }
 
                                     realDataDumpData = new StringBuilder(remainDataCnt * 2);
                                     for (i = 0; i < remainDataCnt; i++)
                                     {
                                         realDataDumpData.Append(dataBuffer[i].ToString("x2"));
-                                    }
-
-                                    if (globals.iDebug > 0)
-                                    {
                                     }
 
                                     maskingOffset = 0;
@@ -3763,23 +3302,13 @@ namespace BrateTor
                                         realDataDumpData2.Append(dataBuffer[i].ToString("x2"));
                                     }
 
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
-
                                     data += System.Text.Encoding.UTF8.GetString(dataBuffer, 0, remainDataCnt);
                                     if ((_headerBuffer[0] & 128) > 0)
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
                                         break;
                                     }
                                     else
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
                                     }
                                 } while (true);
                             }
@@ -3795,9 +3324,6 @@ namespace BrateTor
 
                             byte[] rcvMinBuf = new byte[14];
                             int byteLen = client.Client.Receive(rcvMinBuf, header_length, SocketFlags.None);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             if (byteLen == header_length)
                             {
@@ -3807,14 +3333,7 @@ namespace BrateTor
 
                             int realHeaderLen = GetHeaderLength(0);
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
-
                             int byteLen2 = client.Client.Receive(rcvMinBuf, realHeaderLen - header_length, SocketFlags.None);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             if (byteLen2 == realHeaderLen - header_length)
                             {
@@ -3829,16 +3348,9 @@ namespace BrateTor
                                 headerDumpData.Append(_headerBuffer[i].ToString("x2"));
                             }
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
-
                             byte payloadInformation = _headerBuffer[1];
                             bool maskEnabled = payloadInformation >= 128;
                             int payloadLength = (int)(maskEnabled ? (payloadInformation - 128u) : payloadInformation);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             if (maskEnabled)
                             {
@@ -3846,9 +3358,6 @@ namespace BrateTor
                                 for (i = 0; i < 4; i++)
                                 {
                                     _maskKey[mask_offset + i] = _headerBuffer[mask_offset + i + realHeaderLen];
-                                }
-                                if (globals.iDebug > 0)
-                                {
                                 }
                             }
 
@@ -3859,16 +3368,10 @@ namespace BrateTor
                             }
 
                             payloadLength = GetPayloadLength(payloadLength, dataBuffer.Length);
-                            if (globals.iDebug > 0)
-                            {
-                            }
                             int remainDataCnt = 0;
 
                             byte[] payloadBuf = new byte[payloadLength];
                             byteLen2 = client.Client.Receive(payloadBuf, payloadLength, SocketFlags.None);
-                            if (globals.iDebug > 0)
-                            {
-                            }
                             while (byteLen2 > 0 && byteLen2 < payloadLength)
                             {
                                 int more = client.Client.Receive(payloadBuf, byteLen2, payloadLength - byteLen2, SocketFlags.None);
@@ -3884,10 +3387,6 @@ namespace BrateTor
                             for (i = 0; i < byteLen2; i++)
                             {
                                 realDataDumpData.Append(dataBuffer[i].ToString("x2"));
-                            }
-
-                            if (globals.iDebug > 0)
-                            {
                             }
 
                             int maskingOffset = 0;
@@ -3907,14 +3406,7 @@ namespace BrateTor
                                 realDataDumpData2.Append(dataBuffer[i].ToString("x2"));
                             }
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
-
                             data = System.Text.Encoding.UTF8.GetString(dataBuffer, 0, byteLen2);
-                            if (globals.iDebug > 0)
-                            {
-                            }
 
                             // wait for the rest of the packet.
                             if ((_headerBuffer[0] & 128) == 0)
@@ -3947,16 +3439,9 @@ namespace BrateTor
                                         headerDumpData.Append(_headerBuffer[i].ToString("x2"));
                                     }
 
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
-
                                     payloadInformation = _headerBuffer[1];
                                     maskEnabled = payloadInformation >= 128;
                                     payloadLength = (int)(maskEnabled ? (payloadInformation - 128u) : payloadInformation);
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
 
                                     if (maskEnabled)
                                     {
@@ -3964,9 +3449,6 @@ namespace BrateTor
                                         for (i = 0; i < 4; i++)
                                         {
                                             _maskKey[mask_offset + i] = _headerBuffer[mask_offset + i + realHeaderLen];
-                                        }
-                                        if (globals.iDebug > 0)
-                                        {
                                         }
                                     }
 
@@ -3977,9 +3459,6 @@ namespace BrateTor
                                     }
                                     
                                     payloadLength = GetPayloadLength(payloadLength, dataBuffer.Length);
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
 
                                     if (payloadBuf.Length < payloadLength)
                                     {
@@ -3987,9 +3466,6 @@ namespace BrateTor
                                     }
 
                                     byteLen2 = client.Client.Receive(payloadBuf, payloadLength, SocketFlags.None);
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
                                     while (byteLen2 > 0 && byteLen2 < payloadLength)
                                     {
                                         int more = client.Client.Receive(payloadBuf, byteLen2, payloadLength - byteLen2, SocketFlags.None);
@@ -4005,10 +3481,6 @@ namespace BrateTor
                                     for (i = 0; i < byteLen2; i++)
                                     {
                                         realDataDumpData.Append(dataBuffer[i].ToString("x2"));
-                                    }
-
-                                    if (globals.iDebug > 0)
-                                    {
                                     }
 
                                     maskingOffset = 0;
@@ -4028,24 +3500,14 @@ namespace BrateTor
                                         realDataDumpData2.Append(dataBuffer[i].ToString("x2"));
                                     }
 
-                                    if (globals.iDebug > 0)
-                                    {
-                                    }
-
                                     data += System.Text.Encoding.UTF8.GetString(dataBuffer, 0, byteLen2);
 
                                     if ((_headerBuffer[0] & 128) > 0)
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
                                         break;
                                     }
                                     else
                                     {
-                                        if (globals.iDebug > 0)
-                                        {
-                                        }
                                     }
                                 }
                                 while (true);
@@ -4084,11 +3546,6 @@ namespace BrateTor
                             bRfidSet = false;
                             for (i = 0; i < msg.Length; i++)
                             {
-                                if (globals.iDebug > 0)
-                                {
-
-                                }
-                                
                                 if (msg[i].Length > 0)
                                 {
                                     dataParsingForZplCmd(msg[i]);
@@ -4121,9 +3578,6 @@ namespace BrateTor
                                                         result2 = "ready";
                                                         int iRet = 0;
                                                         iRet = LKPrint.OutputCompletePrinting(10000);
-                                                        if (globals.iDebug > 0)
-                                                        {
-                                                        }
                                                         if (iRet != 0)
                                                         {
                                                             iRet = LKPrint.PrinterSts();
@@ -4251,9 +3705,6 @@ namespace BrateTor
                                 }
                             }
 
-                            if (globals.iDebug > 0)
-                            {
-                            }
                             try
                             {
                                 if (globals.useSSL > 0)
@@ -4285,9 +3736,6 @@ namespace BrateTor
                 }
                 catch (Exception e)
                 {
-                    if (globals.iDebug > 0)
-                    {
-                    }
                     PassErrorMsg = e.Message;
                     return (int)ErrorCode.ERR_REQUEST_INVALID_FORMAT;
                 }
