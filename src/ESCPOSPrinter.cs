@@ -2288,7 +2288,7 @@ namespace BrateTor
                                 Console.WriteLine("Inner exception: {0}", e.InnerException.Message);
                             }
                             sslStream.Close();
-                            return 1;
+                            return (int)ErrorCode.ERR_IO_SSL_CERTIFICATE;
                         }
                     }
                     catch (AuthenticationException e)
@@ -2301,7 +2301,7 @@ namespace BrateTor
                         }
                         Console.WriteLine("Authentication failed - closing the connection.");
                         sslStream.Close();
-                        return 2;
+                        return (int)ErrorCode.ERR_SSL_AUTHENTICATION;
                     }
                 }
 
@@ -2311,13 +2311,13 @@ namespace BrateTor
                 {
                     reqStr = parseRequestSSL(sslStream);
                     if (reqStr == null)
-                        return 0;
+                        return (int)ErrorCode.ERR_NONE;
                 }
                 else
                 {
                     reqStr = parseRequest(stream);
                     if (reqStr == null)
-                        return -1;
+                        return (int)ErrorCode.ERR_IO_HEADER_READ;
                 }
 
                 string reqStr2;
@@ -2335,7 +2335,7 @@ namespace BrateTor
 
                 if (request.URL.IndexOf("/aPrintServer/", 0, request.URL.Length) == -1)
                 {
-                    return 102;
+                    return (int)ErrorCode.ERR_NOT_SUPPORT_RESTAPI;
                 }
 
                 found = false;
@@ -2353,7 +2353,7 @@ namespace BrateTor
             catch (Exception exception)
             {
                 PassErrorMsg = exception.Message;
-                return 101;
+                return (int)ErrorCode.ERR_REQUEST_INVALID_FORMAT;
             }
 
             int nInterface = 0;
@@ -2385,7 +2385,7 @@ namespace BrateTor
                 }
                 if (hPort != 0)
                 {
-                    return 200;
+                    return (int)ErrorCode.ERR_PORT_OPEN;
                 }
             }
 
@@ -2403,7 +2403,7 @@ namespace BrateTor
                 {
                     PassErrorMsg = "Gegistered LDN is not exist";
                 }
-                return 100;
+                return (int)ErrorCode.ERR_HOST_CONNECT_WRONG;
             }
 
             string json = string.Empty;
@@ -2417,7 +2417,7 @@ namespace BrateTor
                 if (!int.TryParse(ContentLength, out contentLength) || contentLength < 0)
                 {
                     PassErrorMsg = "Invalid Content-Length";
-                    return 102;
+                    return (int)ErrorCode.ERR_NOT_SUPPORT_RESTAPI;
                 }
                 byte[] buffer = new byte[Int32.Parse(ContentLength)];                
                 int count = 0;
@@ -2443,7 +2443,7 @@ namespace BrateTor
                 catch (IOException e)
                 {
                     PassErrorMsg = e.Message;
-                    return 102;
+                    return (int)ErrorCode.ERR_NOT_SUPPORT_RESTAPI;
                 }
                 json = Encoding.UTF8.GetString(buffer, 0, count);
                                                 
@@ -2472,7 +2472,7 @@ namespace BrateTor
                     catch (OverflowException e)
                     {
                         PassErrorMsg = e.Message;
-                        return 103;
+                        return (int)ErrorCode.ERR_REQUEST_OVERFLOW_PARAM;
                     }
                     queue = new Queue<byte[]>();
                     escpos = new ESCPOS();                       
@@ -2705,7 +2705,7 @@ namespace BrateTor
                 }
                 catch (SocketException)
                 {
-                    return 0;
+                    return (int)ErrorCode.ERR_NONE;
                 }
                
                 if (globals.iDebug > 0) Console.WriteLine("End SendResponse *****************************************");
@@ -2716,7 +2716,7 @@ namespace BrateTor
                     portClosed = true;
                     if (hPort != 0)
                     {
-                        return 201;
+                        return (int)ErrorCode.ERR_PORT_CLOSE;
                     }
                 }
             }
@@ -3323,7 +3323,7 @@ namespace BrateTor
                             catch (SocketException e)
                             {                                
                                 MessageBox.Show("SocketException = " + e.ToString());
-                                return 0;
+                                return (int)ErrorCode.ERR_NONE;
                             }
                         }
                     }
@@ -3333,17 +3333,17 @@ namespace BrateTor
                         portClosed = true;
                         if (hPort != 0)
                         {
-                            return 201;
+                            return (int)ErrorCode.ERR_PORT_CLOSE;
                         }
                     }
                 }
                 catch (Exception e)
                 {
                     PassErrorMsg = e.Message;
-                    return 101;
+                    return (int)ErrorCode.ERR_REQUEST_INVALID_FORMAT;
                 }
             }
-            return 0;
+            return (int)ErrorCode.ERR_NONE;
             }
             finally
             {

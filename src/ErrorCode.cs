@@ -1,8 +1,7 @@
 namespace BrateTor
 {
     /// <summary>
-    /// Codes that ZPLPrinter.Proccess returns; TcpServer handles them as it handles the numbers
-    /// that ESCPOSPrinter.Proccess returns at the same points.
+    /// Codes that ESCPOSPrinter.Proccess and ZPLPrinter.Proccess return and TcpServer handles.
     /// </summary>
     public enum ErrorCode
     {

@@ -222,13 +222,13 @@ namespace BrateTor
                                 //포트 연결 실패
                                 if (globals.useMultiPrinter > 0)
                                 {
-                                    if (iError == 200 || iError == 201)
+                                    if (iError == (int)ErrorCode.ERR_PORT_OPEN || iError == (int)ErrorCode.ERR_PORT_CLOSE)
                                     {
                                         frmRestart = new FrmRestart();
 
                                         switch (iError)
                                         {
-                                            case 200:
+                                            case (int)ErrorCode.ERR_PORT_OPEN:
                                                 switch (globals.codepage)
                                                 {
                                                     case 949:
@@ -241,7 +241,7 @@ namespace BrateTor
                                                         break;
                                                 }
                                                 break;
-                                            case 201:
+                                            case (int)ErrorCode.ERR_PORT_CLOSE:
                                                 switch (globals.codepage)
                                                 {
                                                     case 949:
@@ -259,12 +259,12 @@ namespace BrateTor
 
                                         frmRestart.ShowDialog();
                                         break;
-                                    }//if (iError == 200 || iError == 201)
+                                    }//if (iError == (int)ErrorCode.ERR_PORT_OPEN || iError == (int)ErrorCode.ERR_PORT_CLOSE)
                                 }
 
                                 if (iError >= 100 && iError < 200)
                                 {
-                                    if (iError != 100)
+                                    if (iError != (int)ErrorCode.ERR_HOST_CONNECT_WRONG)
                                     {
                                         frmRestart = new FrmRestart();
                                         switch (globals.codepage)
@@ -381,12 +381,12 @@ namespace BrateTor
                                 //포트 연결 실패
                                 if (globals.useMultiPrinter > 0)
                                 {
-                                    if (iError == 200 || iError == 201)
+                                    if (iError == (int)ErrorCode.ERR_PORT_OPEN || iError == (int)ErrorCode.ERR_PORT_CLOSE)
                                     {
                                         frmRestart = new FrmRestart();
                                         switch (iError)
                                         {
-                                            case 200:
+                                            case (int)ErrorCode.ERR_PORT_OPEN:
                                                 switch (globals.codepage)
                                                 {
                                                     case 949:
@@ -399,7 +399,7 @@ namespace BrateTor
                                                         break;
                                                 }
                                                 break;
-                                            case 201:
+                                            case (int)ErrorCode.ERR_PORT_CLOSE:
                                                 switch (globals.codepage)
                                                 {
                                                     case 949:
@@ -415,12 +415,12 @@ namespace BrateTor
                                         }
                                         frmRestart.ShowDialog();
                                         break;
-                                    }//if (iError == 200 || iError == 201)
+                                    }//if (iError == (int)ErrorCode.ERR_PORT_OPEN || iError == (int)ErrorCode.ERR_PORT_CLOSE)
                                 }
 
                                 if (iError >= 100 && iError < 200)
                                 {
-                                    if (iError != 100)
+                                    if (iError != (int)ErrorCode.ERR_HOST_CONNECT_WRONG)
                                     {
                                         frmRestart = new FrmRestart();
                                         switch (globals.codepage)
