@@ -95,8 +95,7 @@ namespace BrateTor{
 
                 //Restart prompt----
                 frmRestart = new FrmRestart();
-                int stKindCode = globals.codepage;
-                if (stKindCode == 949){
+                if (globals.codepage == eCodePage.CodePageKorea){
                     frmRestart.PassTitle = "프로그램 재시작";
                     frmRestart.Passvalue = "업데이트된 프로그램을 다운로드 완료하였습니다.\n프로그램을 재시작합니다.";
                 }else{
@@ -142,7 +141,6 @@ namespace BrateTor{
             iDisplayed = iDisp;
             Boolean bStatus = checkPortStatus();
             frmRestart = new FrmRestart();
-            int stKindCode1 = globals.codepage;
             if( bStatus){
                 try{
                     clientId = Guid.NewGuid().ToString();
@@ -154,7 +152,7 @@ namespace BrateTor{
                     mqttClient.MqttMsgPublishReceived += client_MqttMsgPublishReceived;
                 }catch{
                     if(iDisplayed>0){
-                        if(stKindCode1==949){
+                        if(globals.codepage==eCodePage.CodePageKorea){
                             frmRestart.PassTitle = "업데이트 확인 결과";
                             frmRestart.Passvalue = "업데이트 서버에 연결할 수 없습니다.";
                         }else{
@@ -174,7 +172,7 @@ namespace BrateTor{
                 }
             } else{
                 if(iDisplayed>0){
-                    if(stKindCode1==949){
+                    if(globals.codepage==eCodePage.CodePageKorea){
                         frmRestart.PassTitle = "업데이트 확인 결과";
                         frmRestart.Passvalue = "서버에 연결할 수 없습니다.";
                     }else{
@@ -250,8 +248,7 @@ namespace BrateTor{
                     if( exeUpdateVersion<= exeThisVersion){
                         if(iDisplayed>0){
                             frmRestart = new FrmRestart();
-                            int stKindCode11 = globals.codepage;
-                            if(stKindCode11==949){
+                            if(globals.codepage==eCodePage.CodePageKorea){
                                 frmRestart.PassTitle = "업데이트 확인 결과";
                                 frmRestart.Passvalue = "업데이트 버전이 이전 버전입니다.";
                             }else{
@@ -279,8 +276,7 @@ namespace BrateTor{
                             //If exe file already exist
                             if ( File.Exists(exeFileName1) == true){
                                 frmResult.setDisplayCancel(0);
-                                int stKindCode12 = globals.codepage;
-                                if(stKindCode12==949){
+                                if(globals.codepage==eCodePage.CodePageKorea){
                                     frmResult.PassTitle = "업데이트 확인 결과";
                                     frmResult.Passvalue = "이미 업데이트가 되었습니다.";
                                 }else{
@@ -294,8 +290,7 @@ namespace BrateTor{
                                 return;
                             } else{
                                 frmResult.setDisplayCancel(1);
-                                int stKindCode13 = globals.codepage;
-                                if(stKindCode13==949){
+                                if(globals.codepage==eCodePage.CodePageKorea){
                                     frmResult.PassTitle = "업데이트 확인 결과";
                                     frmResult.Passvalue = "업데이트 버전이 있습니다.\n업데이트 하시겠습니까 ?";
                                 }else{
@@ -337,8 +332,7 @@ namespace BrateTor{
                     } else{
                         if(iDisplayed>0){
                             frmRestart = new FrmRestart();
-                            int stKindCode14 = globals.codepage;
-                            if(stKindCode14==949){
+                            if(globals.codepage==eCodePage.CodePageKorea){
                                 frmRestart.PassTitle = "업데이트 확인 결과";
                                 frmRestart.Passvalue = "업데이트할 실행 파일이 없습니다.";
                             }else{

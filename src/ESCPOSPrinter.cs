@@ -2394,8 +2394,7 @@ namespace BrateTor
             {
             if (!found)
             {
-                int cp = globals.codepage;
-                if (cp == 949)
+                if (globals.codepage == eCodePage.CodePageKorea)
                 {
                     PassErrorMsg = "등록된 LDN이 없습니다.";
                 }

@@ -54,7 +54,7 @@ namespace BrateTor
                     globals.targetEngTitle = globals.escposEngTitle;
                     break;
             }
-            Text = globals.codepage == 949 ? globals.targetKorTitle : globals.targetEngTitle;
+            Text = globals.codepage == eCodePage.CodePageKorea ? globals.targetKorTitle : globals.targetEngTitle;
         }
 
         private void loadSettings()
@@ -102,7 +102,7 @@ namespace BrateTor
                     FrmRestart frmRestart = new FrmRestart();
                     switch (globals.codepage)
                     {
-                        case 949:
+                        case eCodePage.CodePageKorea:
                             frmRestart.PassTitle = "포트 연결 실패";
                             frmRestart.Passvalue = "포트 열기에 실패했습니다.";
                             break;

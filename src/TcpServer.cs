@@ -105,7 +105,7 @@ namespace BrateTor
 
                     switch (globals.codepage)
                     {
-                        case 949:
+                        case eCodePage.CodePageKorea:
                             frmRestart.PassTitle = "프로그램 종료";
                             frmRestart.Passvalue = "인증서 오류." + "\n" + e.Message;
                             break;
@@ -231,7 +231,7 @@ namespace BrateTor
                                             case (int)ErrorCode.ERR_PORT_OPEN:
                                                 switch (globals.codepage)
                                                 {
-                                                    case 949:
+                                                    case eCodePage.CodePageKorea:
                                                         frmRestart.PassTitle = "포트 연결 실패";
                                                         frmRestart.Passvalue = "포트 열기에 실패했습니다.";
                                                         break;
@@ -244,7 +244,7 @@ namespace BrateTor
                                             case (int)ErrorCode.ERR_PORT_CLOSE:
                                                 switch (globals.codepage)
                                                 {
-                                                    case 949:
+                                                    case eCodePage.CodePageKorea:
                                                         frmRestart.PassTitle = "포트 닫기 실패";
                                                         frmRestart.Passvalue = "포트 닫기에 실패했습니다.";
                                                         break;
@@ -269,7 +269,7 @@ namespace BrateTor
                                         frmRestart = new FrmRestart();
                                         switch (globals.codepage)
                                         {
-                                            case 949:
+                                            case eCodePage.CodePageKorea:
                                                 frmRestart.PassTitle = "프로그램 재시작";
                                                 frmRestart.Passvalue = "비정상적인 연결이 발생했습니다" + "\n" + "ERROR=" + iError.ToString() + " : " + escP.PassErrorMsg;
 
@@ -291,7 +291,7 @@ namespace BrateTor
                                         frmRestart = new FrmRestart();
                                         switch (globals.codepage)
                                         {
-                                            case 949:
+                                            case eCodePage.CodePageKorea:
                                                 frmRestart.PassTitle = "프로그램 에러";
                                                 frmRestart.Passvalue = "비정상적인 연결이 발생했습니다" + "\n" + "ERROR=" + iError.ToString() + " : " + escP.PassErrorMsg;
 
@@ -315,7 +315,7 @@ namespace BrateTor
                                         {
                                             switch (globals.codepage)
                                             {
-                                                case 949:
+                                                case eCodePage.CodePageKorea:
                                                     aDispStr = "이 서비스는 https:// 또는 wss://를 지원하도록 시작되었습니다." + "\n" + "SSL/TLS를 자동 해제합니다.";
                                                     break;
                                                 default:
@@ -328,7 +328,7 @@ namespace BrateTor
                                         {
                                             switch (globals.codepage)
                                             {
-                                                case 949:
+                                                case eCodePage.CodePageKorea:
                                                     aDispStr = "이 서비스는 http:// 또는 ws://를 지원하도록 시작되었습니다." + "\n" + "SSL/TLS를 자동 설정합니다.";
                                                     break;
                                                 default:
@@ -340,7 +340,7 @@ namespace BrateTor
 
                                         switch (globals.codepage)
                                         {
-                                            case 949:
+                                            case eCodePage.CodePageKorea:
                                                 frmRestart.PassTitle = "프로그램 재시작";
                                                 frmRestart.Passvalue = "비정상적인 연결이 발생했습니다" + "\n" + escP.PassErrorMsg + "\n\n" + aDispStr;
                                                 break;
@@ -389,7 +389,7 @@ namespace BrateTor
                                             case (int)ErrorCode.ERR_PORT_OPEN:
                                                 switch (globals.codepage)
                                                 {
-                                                    case 949:
+                                                    case eCodePage.CodePageKorea:
                                                         frmRestart.PassTitle = "포트 연결 실패";
                                                         frmRestart.Passvalue = "포트 열기에 실패했습니다.";
                                                         break;
@@ -402,7 +402,7 @@ namespace BrateTor
                                             case (int)ErrorCode.ERR_PORT_CLOSE:
                                                 switch (globals.codepage)
                                                 {
-                                                    case 949:
+                                                    case eCodePage.CodePageKorea:
                                                         frmRestart.PassTitle = "포트 닫기 실패";
                                                         frmRestart.Passvalue = "포트 닫기에 실패했습니다.";
                                                         break;
@@ -425,7 +425,7 @@ namespace BrateTor
                                         frmRestart = new FrmRestart();
                                         switch (globals.codepage)
                                         {
-                                            case 949:
+                                            case eCodePage.CodePageKorea:
                                                 frmRestart.PassTitle = "프로그램 재시작";
                                                 frmRestart.Passvalue = "비정상적인 연결이 발생했습니다" + "\n" + "ERROR=" + iError.ToString() + " : " + zplP.PassErrorMsg;
                                                 break;
@@ -447,7 +447,7 @@ namespace BrateTor
                                         frmRestart = new FrmRestart();
                                         switch (globals.codepage)
                                         {
-                                            case 949:
+                                            case eCodePage.CodePageKorea:
                                                 frmRestart.PassTitle = "프로그램 에러";
                                                 frmRestart.Passvalue = "비정상적인 연결이 발생했습니다" + "\n" + "ERROR=" + iError.ToString() + " : " + zplP.PassErrorMsg;
 
@@ -471,7 +471,7 @@ namespace BrateTor
                                         {
                                             switch (globals.codepage)
                                             {
-                                                case 949:
+                                                case eCodePage.CodePageKorea:
                                                     aDispStr = "이 서비스는 https:// 또는 wss://를 지원하도록 시작되었습니다." + "\n" + "SSL/TLS를 자동 해제합니다.";
                                                     break;
                                                 default:
@@ -484,7 +484,7 @@ namespace BrateTor
                                         {
                                             switch (globals.codepage)
                                             {
-                                                case 949:
+                                                case eCodePage.CodePageKorea:
                                                     aDispStr = "이 서비스는 http:// 또는 ws://를 지원하도록 시작되었습니다." + "\n" + "SSL/TLS를 자동 설정합니다.";
                                                     break;
                                                 default:
@@ -496,7 +496,7 @@ namespace BrateTor
 
                                         switch (globals.codepage)
                                         {
-                                            case 949:
+                                            case eCodePage.CodePageKorea:
                                                 frmRestart.PassTitle = "프로그램 재시작";
                                                 frmRestart.Passvalue = "비정상적인 연결이 발생했습니다" + "\n" + zplP.PassErrorMsg + "\n\n" + aDispStr;
                                                 break;

@@ -2638,8 +2638,7 @@ namespace BrateTor
             {
             if (!bValidLdn)
             {
-                int iCodePage = globals.codepage;
-                if (iCodePage == eCodePage.CodePageKorea)
+                if (globals.codepage == eCodePage.CodePageKorea)
                 {
                     PassErrorMsg = "등록된 LDN이 없습니다.";
                 }
