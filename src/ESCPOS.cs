@@ -935,7 +935,7 @@ namespace BrateTor
         public byte[] GS_S_C(int n)
         {
             // A fixed byte sequence in which only n varies. The other bytes are sent as given.
-            return new byte[] { GS, (byte)0x53, (byte)0x43, 0x01, (byte)n, 0x01, (byte)0x21, 0x08, 0x01 };
+            return new byte[] { GS, 0x53, 0x43, 0x01, (byte)n, 0x01, 0x21, 0x08, 0x01 };
         }
 
 
@@ -967,12 +967,12 @@ namespace BrateTor
         /// </summary>
         private byte[] EPCommand(byte group, char select)
         {
-            return new byte[] { (byte)group, (byte)select };
+            return new byte[] { group, (byte)select };
         }
 
         private byte[] EPCommand(byte group, char select, int n)
         {
-            return new byte[] { (byte)group, (byte)select, (byte)n };
+            return new byte[] { group, (byte)select, (byte)n };
         }
 
         /// <summary>
@@ -981,7 +981,7 @@ namespace BrateTor
         /// </summary>
         private byte[] EPCommand(byte group, char select, int n, int m)
         {
-            return new byte[] { (byte)group, (byte)select, (byte)n, (byte)m };
+            return new byte[] { group, (byte)select, (byte)n, (byte)m };
         }
 
         /// <summary>

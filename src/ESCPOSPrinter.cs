@@ -128,7 +128,7 @@ namespace BrateTor
                     }
                     reqBuilder.Append(string.Format("{0}\r\n", line));
                     
-                    int separator = line.IndexOf((char)':');
+                    int separator = line.IndexOf(':');
                     if (separator != -1)
                     {
                         string name = line.Substring(0, separator);
@@ -217,7 +217,7 @@ namespace BrateTor
                     }                    
                     reqBuilder.Append(string.Format("{0}\r\n", line));
 
-                    int separator = line.IndexOf((char)':');
+                    int separator = line.IndexOf(':');
                     if (separator != -1)
                     {
                         string name = line.Substring(0, separator);
@@ -637,7 +637,7 @@ namespace BrateTor
                         bool bNew = matrix[x, y] > 0;
                         if (bNew)
                             line[x / 8] |= bPow[x % 8];
-                        sbyte err = (sbyte)((int)matrix[x, y] - (bNew ? 32 : -32));
+                        sbyte err = (sbyte)(matrix[x, y] - (bNew ? 32 : -32));
                         if (x < input.Width - 1)
                             matrix[x + 1, y] += (sbyte)((7 * err) / 16);
                         if (y < input.Height - 1)
@@ -667,7 +667,7 @@ namespace BrateTor
         }
         public static double GetGreyLevel(byte r, byte g, byte b)
         {
-            return ((double)r * 0.299 + (double)g * 0.587 + (double)b * 0.114) / (double)255;
+            return (r * 0.299 + g * 0.587 + b * 0.114) / 255;
         }
         public int PrintImageFile(string imageFileName, int iSize, int iBright, int iDither)
         {
@@ -1867,7 +1867,7 @@ namespace BrateTor
                                         }
                                         else
                                         {
-                                            cd[j++] = (byte)((10 * ((int)enqueStr[c] - 48)) + (int)enqueStr[c + 1] - 48);
+                                            cd[j++] = (byte)((10 * (enqueStr[c] - 48)) + enqueStr[c + 1] - 48);
                                         }
                                     }
                                     queue.Enqueue(escpos.GS_k(barSymbology, (enqueStr.Length / 2) + 1));
@@ -2848,7 +2848,7 @@ namespace BrateTor
                             int m = 0;
                             for (int i = 0; i < readOffset; i++)
                             {
-                                _buffer1[i] = (byte)(_buffer1[i] ^ (byte)_maskKey[m++]);
+                                _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
                                 if (m >= 4) m = 0;
                             }
  
@@ -2895,7 +2895,7 @@ namespace BrateTor
 
                                     if (length == 126)
                                     {
-                                        length = (int)BitConverter.ToUInt16(new byte[] { _headerBuffer[3], _headerBuffer[2] }, 0);
+                                        length = BitConverter.ToUInt16(new byte[] { _headerBuffer[3], _headerBuffer[2] }, 0);
                                     }
 
                                     if (length == 127)
@@ -2938,7 +2938,7 @@ namespace BrateTor
                                     m = 0;
                                     for (int i = 0; i < readOffset; i++)
                                     {
-                                        _buffer1[i] = (byte)(_buffer1[i] ^ (byte)_maskKey[m++]);
+                                        _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
                                         if (m >= 4) m = 0;
                                     }
                                     
@@ -3003,7 +3003,7 @@ namespace BrateTor
 
                             if (length == 126)
                             {
-                                length = (int)BitConverter.ToUInt16(new byte[] { _headerBuffer[3], _headerBuffer[2] }, 0);
+                                length = BitConverter.ToUInt16(new byte[] { _headerBuffer[3], _headerBuffer[2] }, 0);
                             }
 
                             if (length == 127)
@@ -3039,7 +3039,7 @@ namespace BrateTor
                             int m = 0;
                             for (int i = 0; i < _start2; i++)
                             {
-                                _buffer1[i] = (byte)(_buffer1[i] ^ (byte)_maskKey[m++]);
+                                _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
                                 if (m >= 4) m = 0;
                             }
                             
@@ -3102,7 +3102,7 @@ namespace BrateTor
 
                                     if (length == 126)
                                     {
-                                        length = (int)BitConverter.ToUInt16(new byte[] { _headerBuffer[3], _headerBuffer[2] }, 0);
+                                        length = BitConverter.ToUInt16(new byte[] { _headerBuffer[3], _headerBuffer[2] }, 0);
                                     }
 
                                     if (length == 127)
@@ -3139,7 +3139,7 @@ namespace BrateTor
                                     m = 0;
                                     for (int i = 0; i < _start2; i++)
                                     {
-                                        _buffer1[i] = (byte)(_buffer1[i] ^ (byte)_maskKey[m++]);
+                                        _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
                                         if (m >= 4) m = 0;
                                     }
                                     

@@ -454,12 +454,12 @@ namespace BrateTor
                 int destHeight = (int)(sourceHeight * nPercent);
 
                 Bitmap b = new Bitmap(destWidth, destHeight);
-                Graphics g = Graphics.FromImage((System.Drawing.Image)b);
+                Graphics g = Graphics.FromImage(b);
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 
                 g.DrawImage(imgToResize, 0, 0, destWidth, destHeight);
                 g.Dispose();
-                return (System.Drawing.Image)b;
+                return b;
             }
             catch (Exception e)
             {
@@ -2579,7 +2579,7 @@ namespace BrateTor
                 }
 
                 bValidLdn = false;
-                for (int i = 0; i < (int)globals.connectedPrintCounter; i++)
+                for (int i = 0; i < globals.connectedPrintCounter; i++)
                 {
                     if (request.URL.IndexOf(globals.printers.strLDN[i]) != -1)
                     {
