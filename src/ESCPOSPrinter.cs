@@ -2497,9 +2497,9 @@ namespace BrateTor
                     {
                         _json.Add("RequestID", iID);
                         _json.Add("ResponseID", iID);
-                        int lparam;
-                        lparam = LKPrint.PrinterSts();
-                        switch (lparam)
+                        int iRet;
+                        iRet = LKPrint.PrinterSts();
+                        switch (iRet)
                         {
                             case 2:   // Success                                
                                 printerStatus = "ready";
@@ -2508,8 +2508,8 @@ namespace BrateTor
                                     byte[] mybytes = queue.Dequeue().ToArray();
                                     LKPrint.PrintData(mybytes, mybytes.Length);
                                 }
-                                lparam = LKPrint.OutputCompletePrinting(10000);
-                                if (lparam == 0) break;
+                                iRet = LKPrint.OutputCompletePrinting(10000);
+                                if (iRet == 0) break;
                                 switch (LKPrint.PrinterSts())
                                 {
                                     case 3:
@@ -2538,11 +2538,11 @@ namespace BrateTor
                                     LKPrint.PrintData(mybytes, mybytes.Length);
                                 }
 
-                                lparam = LKPrint.OutputCompletePrinting(10000);
-                                if (lparam != 0)
+                                iRet = LKPrint.OutputCompletePrinting(10000);
+                                if (iRet != 0)
                                 {
-                                    lparam = LKPrint.PrinterSts();
-                                    switch (lparam)
+                                    iRet = LKPrint.PrinterSts();
+                                    switch (iRet)
                                     {
                                         case 3:
                                             break;
@@ -2644,9 +2644,9 @@ namespace BrateTor
                     {                        
                         _json.Add("RequestID", iRequestID);
                         _json.Add("ResponseID", iResponseID);
-                        int lparam;
-                        lparam = LKPrint.PrinterSts();
-                        switch (lparam)
+                        int iRet;
+                        iRet = LKPrint.PrinterSts();
+                        switch (iRet)
                         {                            
                             case 1: // Cover Open
                                 printerStatus = "Cover Open";
@@ -3213,9 +3213,9 @@ namespace BrateTor
                             {
                                 _json.Add("RequestID", iID);
                                 _json.Add("ResponseID", iID);
-                                int lparam;
-                                lparam = LKPrint.PrinterSts();
-                                switch (lparam)
+                                int iRet;
+                                iRet = LKPrint.PrinterSts();
+                                switch (iRet)
                                 {
                                     case 2:   // Success                                        
                                         printerStatus = "ready";
@@ -3225,8 +3225,8 @@ namespace BrateTor
                                             LKPrint.PrintData(mybytes, mybytes.Length);
                                         }
                                         
-                                        lparam = LKPrint.OutputCompletePrinting(10000);
-                                        if (lparam == 0) break;
+                                        iRet = LKPrint.OutputCompletePrinting(10000);
+                                        if (iRet == 0) break;
                                         switch (LKPrint.PrinterSts())
                                         {
                                             case 1:
@@ -3256,11 +3256,11 @@ namespace BrateTor
                                             LKPrint.PrintData(mybytes, mybytes.Length);
                                         }
                                         
-                                        lparam = LKPrint.OutputCompletePrinting(10000);
-                                        if (lparam != 0)
+                                        iRet = LKPrint.OutputCompletePrinting(10000);
+                                        if (iRet != 0)
                                         {
-                                            lparam = LKPrint.PrinterSts();
-                                            switch (lparam)
+                                            iRet = LKPrint.PrinterSts();
+                                            switch (iRet)
                                             {
                                                 case 3:
                                                     break;
