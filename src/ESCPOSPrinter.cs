@@ -2721,8 +2721,8 @@ namespace BrateTor
             }
             else
             {
-                byte[] _buffer1 = new byte[524288];
-                string strAccept = string.Empty;
+                byte[] dataBuffer = new byte[524288];
+                string strMessage = string.Empty;
                 try
                 {
                     bool isWebSocket = false;
@@ -2742,12 +2742,12 @@ namespace BrateTor
                     if (isWebSocket)
                     {
                         string crlf = "\r\n";
-                        string strAccept1 = strRequest.Replace("ey:", "`")
+                        string strWebSocketKey = strRequest.Replace("ey:", "`")
                                    .Split('`')[1]                    // dGhlIHNhbXBsZSBub25jZQ== \r\n .... 
                                    .Replace("\r", "").Split('\n')[0] // dGhlIHNhbXBsZSBub25jZQ== 
                                    .Trim();
                         
-                        string strHandShake = AcceptKey(ref strAccept1);
+                        string strHandShake = AcceptKey(ref strWebSocketKey);
                         string strSwitchingProtocols =
                                       "HTTP/1.1 101 Switching Protocols" + crlf
                                     + "Upgrade: websocket" + crlf
@@ -2778,13 +2778,13 @@ namespace BrateTor
                             int headerLength = 2;
                             int nIndex = 0;
 
-                                int _start = sslStream.Read(_headerBuffer, 0, headerLength);
+                                int byteLen = sslStream.Read(_headerBuffer, 0, headerLength);
                                 int headLength = GetHeaderLength(0);
-                                int _start2 = sslStream.Read(_headerBuffer, headerLength, headLength - headerLength);
+                                int byteLen2 = sslStream.Read(_headerBuffer, headerLength, headLength - headerLength);
 
 
-                            StringBuilder _builder = new StringBuilder((_start + _start2) * 2);
-                            for (nIndex = 0; nIndex < _start + _start2; nIndex++)
+                            StringBuilder _builder = new StringBuilder((byteLen + byteLen2) * 2);
+                            for (nIndex = 0; nIndex < byteLen + byteLen2; nIndex++)
                             {
                                 _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                             }
@@ -2815,7 +2815,7 @@ namespace BrateTor
                             {
                                 length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                             }
-                            if (length < 0 || length > _buffer1.Length)
+                            if (length < 0 || length > dataBuffer.Length)
                             {
                                 throw new InvalidDataException("Frame length is out of range");
                             }
@@ -2830,47 +2830,47 @@ namespace BrateTor
                                 if (read <= 0)
                                     throw new EndOfStreamException();
                                 //Append newly received data into the buffer
-                                Array.Copy(data, 0, _buffer1, readOffset, read);
+                                Array.Copy(data, 0, dataBuffer, readOffset, read);
                                 readOffset += read;
                                 _builder = new StringBuilder(readOffset * 2);
                                 for (int i = 0; i < readOffset; i++)
                                 {
-                                    _builder.Append(_buffer1[i].ToString("x2"));
+                                    _builder.Append(dataBuffer[i].ToString("x2"));
                                 }
                             }
 
                             _builder = new StringBuilder(readOffset * 2);
                             for (int i = 0; i < readOffset; i++)
                             {
-                                _builder.Append(_buffer1[i].ToString("x2"));
+                                _builder.Append(dataBuffer[i].ToString("x2"));
                             }
 
                             int m = 0;
                             for (int i = 0; i < readOffset; i++)
                             {
-                                _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
+                                dataBuffer[i] = (byte)(dataBuffer[i] ^ _maskKey[m++]);
                                 if (m >= 4) m = 0;
                             }
  
                             _builder = new StringBuilder(readOffset * 2);
                             for (int i = 0; i < readOffset; i++)
                             {
-                                _builder.Append(_buffer1[i].ToString("x2"));
+                                _builder.Append(dataBuffer[i].ToString("x2"));
                             }
-                            strAccept = Encoding.UTF8.GetString(_buffer1, 0, readOffset);
+                            strMessage = Encoding.UTF8.GetString(dataBuffer, 0, readOffset);
 
                             if ((_headerBuffer[0] & 0x80) == 0)
                             {
                                 do
                                 {
-                                    _start = sslStream.Read(_headerBuffer, 0, headerLength);
-                                    if (_start <= 0)
+                                    byteLen = sslStream.Read(_headerBuffer, 0, headerLength);
+                                    if (byteLen <= 0)
                                         throw new EndOfStreamException();
                                     headLength = GetHeaderLength(0);
-                                    _start2 = sslStream.Read(_headerBuffer, headerLength, headLength - headerLength);
+                                    byteLen2 = sslStream.Read(_headerBuffer, headerLength, headLength - headerLength);
 
-                                    _builder = new StringBuilder((_start + _start2) * 2);
-                                    for (nIndex = 0; nIndex < _start + _start2; nIndex++)
+                                    _builder = new StringBuilder((byteLen + byteLen2) * 2);
+                                    for (nIndex = 0; nIndex < byteLen + byteLen2; nIndex++)
                                     {
                                         _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                                     }
@@ -2903,7 +2903,7 @@ namespace BrateTor
                                         length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                                     }
 
-                                    if (length < 0 || length > _buffer1.Length)
+                                    if (length < 0 || length > dataBuffer.Length)
                                     {
                                         throw new InvalidDataException("Frame length is out of range");
                                     }
@@ -2919,36 +2919,36 @@ namespace BrateTor
                                             throw new EndOfStreamException();
                                         
                                         //Append newly received data into the buffer
-                                        Array.Copy(data, 0, _buffer1, readOffset, read);
+                                        Array.Copy(data, 0, dataBuffer, readOffset, read);
                                         readOffset += read;
 
                                         _builder = new StringBuilder(readOffset * 2);
                                         for (int i = 0; i < readOffset; i++)
                                         {
-                                            _builder.Append(_buffer1[i].ToString("x2"));
+                                            _builder.Append(dataBuffer[i].ToString("x2"));
                                         }
                                     }
 
                                     _builder = new StringBuilder(readOffset * 2);
                                     for (int i = 0; i < readOffset; i++)
                                     {
-                                        _builder.Append(_buffer1[i].ToString("x2"));
+                                        _builder.Append(dataBuffer[i].ToString("x2"));
                                     }
 
                                     m = 0;
                                     for (int i = 0; i < readOffset; i++)
                                     {
-                                        _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
+                                        dataBuffer[i] = (byte)(dataBuffer[i] ^ _maskKey[m++]);
                                         if (m >= 4) m = 0;
                                     }
                                     
                                     _builder = new StringBuilder(readOffset * 2);
                                     for (int i = 0; i < readOffset; i++)
                                     {
-                                        _builder.Append(_buffer1[i].ToString("x2"));
+                                        _builder.Append(dataBuffer[i].ToString("x2"));
                                     }
 
-                                    strAccept += Encoding.UTF8.GetString(_buffer1, 0, readOffset);
+                                    strMessage += Encoding.UTF8.GetString(dataBuffer, 0, readOffset);
                                 } while ((_headerBuffer[0] & 0x80) <= 0);
                             }
                         }
@@ -2960,25 +2960,25 @@ namespace BrateTor
                             int nIndex = 0;                            
                             
                             byte[] btTemp1 = new byte[14];
-                            int _start1 = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
+                            int byteLen = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
                             
-                            if (_start1 == headerLength)
+                            if (byteLen == headerLength)
                             {
-                                Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start1);
-                                dataoffset += _start1;
+                                Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, byteLen);
+                                dataoffset += byteLen;
                             }
                             
                             int headLength = GetHeaderLength(0);
                             
-                            int _start3 = client.Client.Receive(btTemp1, headLength - headerLength, SocketFlags.None);
-                            if (_start3 == headLength - headerLength)
+                            int byteLen2 = client.Client.Receive(btTemp1, headLength - headerLength, SocketFlags.None);
+                            if (byteLen2 == headLength - headerLength)
                             {
-                                Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start3);
-                                dataoffset += _start3;
+                                Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, byteLen2);
+                                dataoffset += byteLen2;
                             }
 
-                            StringBuilder _builder = new StringBuilder((_start1 + _start3) * 2);
-                            for (nIndex = 0; nIndex < _start1 + _start3; nIndex++)
+                            StringBuilder _builder = new StringBuilder((byteLen + byteLen2) * 2);
+                            for (nIndex = 0; nIndex < byteLen + byteLen2; nIndex++)
                             {
                                 _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                             }
@@ -3010,46 +3010,46 @@ namespace BrateTor
                             {
                                 length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                             }
-                            if (length < 0 || length > _buffer1.Length)
+                            if (length < 0 || length > dataBuffer.Length)
                             {
                                 throw new InvalidDataException("Frame length is out of range");
                             }
                             int dataRead = 0;
                             byte[] btTemp2 = new byte[length];
-                            int _start2 = client.Client.Receive(btTemp2, length, SocketFlags.None);
-                            while (_start2 > 0 && _start2 < length)
+                            int payloadLen = client.Client.Receive(btTemp2, length, SocketFlags.None);
+                            while (payloadLen > 0 && payloadLen < length)
                             {
-                                int more = client.Client.Receive(btTemp2, _start2, length - _start2, SocketFlags.None);
+                                int more = client.Client.Receive(btTemp2, payloadLen, length - payloadLen, SocketFlags.None);
                                 if (more <= 0)
                                     throw new EndOfStreamException();
-                                _start2 += more;
+                                payloadLen += more;
                             }
-                            if (_start2 > 0)
+                            if (payloadLen > 0)
                             {
-                                Array.Copy(btTemp2, 0, _buffer1, dataRead, _start2);
-                                dataRead += _start2;
+                                Array.Copy(btTemp2, 0, dataBuffer, dataRead, payloadLen);
+                                dataRead += payloadLen;
                             }
 
-                            StringBuilder _builder3 = new StringBuilder(_start2 * 2);
-                            for (int i = 0; i < _start2; i++)
+                            StringBuilder _builder3 = new StringBuilder(payloadLen * 2);
+                            for (int i = 0; i < payloadLen; i++)
                             {
-                                _builder3.Append(_buffer1[i].ToString("x2"));
+                                _builder3.Append(dataBuffer[i].ToString("x2"));
                             }
 
                             int m = 0;
-                            for (int i = 0; i < _start2; i++)
+                            for (int i = 0; i < payloadLen; i++)
                             {
-                                _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
+                                dataBuffer[i] = (byte)(dataBuffer[i] ^ _maskKey[m++]);
                                 if (m >= 4) m = 0;
                             }
                             
-                            StringBuilder _builder4 = new StringBuilder(_start2 * 2);
-                            for (int i = 0; i < _start2; i++)
+                            StringBuilder _builder4 = new StringBuilder(payloadLen * 2);
+                            for (int i = 0; i < payloadLen; i++)
                             {
-                                _builder4.Append(_buffer1[i].ToString("x2"));
+                                _builder4.Append(dataBuffer[i].ToString("x2"));
                             }
 
-                            strAccept = Encoding.UTF8.GetString(_buffer1, 0, _start2);
+                            strMessage = Encoding.UTF8.GetString(dataBuffer, 0, payloadLen);
 
                             if ((_headerBuffer[0] & 0x80) == 0)
                             {
@@ -3057,26 +3057,26 @@ namespace BrateTor
                                 {
                                     dataoffset = 0;
                                     
-                                    _start1 = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
-                                    if (_start1 <= 0)
+                                    byteLen = client.Client.Receive(btTemp1, headerLength, SocketFlags.None);
+                                    if (byteLen <= 0)
                                         throw new EndOfStreamException();
-                                    if (_start1 == headerLength)
+                                    if (byteLen == headerLength)
                                     {
-                                        Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start1);
-                                        dataoffset += _start1;
+                                        Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, byteLen);
+                                        dataoffset += byteLen;
                                     }
 
                                     headLength = GetHeaderLength(0);
                                     
-                                    _start3 = client.Client.Receive(btTemp1, headLength - headerLength, SocketFlags.None);
-                                    if (_start3 == headLength - headerLength)
+                                    byteLen2 = client.Client.Receive(btTemp1, headLength - headerLength, SocketFlags.None);
+                                    if (byteLen2 == headLength - headerLength)
                                     {
-                                        Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, _start3);
-                                        dataoffset += _start3;
+                                        Array.Copy(btTemp1, 0, _headerBuffer, dataoffset, byteLen2);
+                                        dataoffset += byteLen2;
                                     }
 
-                                    _builder = new StringBuilder((_start1 + _start3) * 2);
-                                    for (nIndex = 0; nIndex < _start1 + _start3; nIndex++)
+                                    _builder = new StringBuilder((byteLen + byteLen2) * 2);
+                                    for (nIndex = 0; nIndex < byteLen + byteLen2; nIndex++)
                                     {
                                         _builder.Append(_headerBuffer[nIndex].ToString("x2"));
                                     }
@@ -3110,46 +3110,46 @@ namespace BrateTor
                                         length = (int)BitConverter.ToUInt64(new byte[] { _headerBuffer[9], _headerBuffer[8], _headerBuffer[7], _headerBuffer[6], _headerBuffer[5], _headerBuffer[4], _headerBuffer[3], _headerBuffer[2] }, 0);
                                     }
 
-                                    if (length < 0 || length > _buffer1.Length)
+                                    if (length < 0 || length > dataBuffer.Length)
                                     {
                                         throw new InvalidDataException("Frame length is out of range");
                                     }
                                     dataRead = 0;
                                     btTemp2 = new byte[length];
-                                    _start2 = client.Client.Receive(btTemp2, length, SocketFlags.None);
-                                    while (_start2 > 0 && _start2 < length)
+                                    payloadLen = client.Client.Receive(btTemp2, length, SocketFlags.None);
+                                    while (payloadLen > 0 && payloadLen < length)
                                     {
-                                        int more = client.Client.Receive(btTemp2, _start2, length - _start2, SocketFlags.None);
+                                        int more = client.Client.Receive(btTemp2, payloadLen, length - payloadLen, SocketFlags.None);
                                         if (more <= 0)
                                             throw new EndOfStreamException();
-                                        _start2 += more;
+                                        payloadLen += more;
                                     }
-                                    if (_start2 > 0)
+                                    if (payloadLen > 0)
                                     {
-                                        Array.Copy(btTemp2, 0, _buffer1, dataRead, _start2);
-                                        dataRead += _start2;
+                                        Array.Copy(btTemp2, 0, dataBuffer, dataRead, payloadLen);
+                                        dataRead += payloadLen;
                                     }
                                     
-                                    _builder3 = new StringBuilder(_start2 * 2);
-                                    for (int i = 0; i < _start2; i++)
+                                    _builder3 = new StringBuilder(payloadLen * 2);
+                                    for (int i = 0; i < payloadLen; i++)
                                     {
-                                        _builder3.Append(_buffer1[i].ToString("x2"));
+                                        _builder3.Append(dataBuffer[i].ToString("x2"));
                                     }
 
                                     m = 0;
-                                    for (int i = 0; i < _start2; i++)
+                                    for (int i = 0; i < payloadLen; i++)
                                     {
-                                        _buffer1[i] = (byte)(_buffer1[i] ^ _maskKey[m++]);
+                                        dataBuffer[i] = (byte)(dataBuffer[i] ^ _maskKey[m++]);
                                         if (m >= 4) m = 0;
                                     }
                                     
-                                    _builder4 = new StringBuilder(_start2 * 2);
-                                    for (int i = 0; i < _start2; i++)
+                                    _builder4 = new StringBuilder(payloadLen * 2);
+                                    for (int i = 0; i < payloadLen; i++)
                                     {
-                                        _builder4.Append(_buffer1[i].ToString("x2"));
+                                        _builder4.Append(dataBuffer[i].ToString("x2"));
                                     }
 
-                                    strAccept += Encoding.UTF8.GetString(_buffer1, 0, _start2);
+                                    strMessage += Encoding.UTF8.GetString(dataBuffer, 0, payloadLen);
                                     if ((_headerBuffer[0] & 0x80) > 0) // last Frame
                                     {
                                         break;
@@ -3167,12 +3167,12 @@ namespace BrateTor
                         {
                             try
                             {
-                                iID = Int32.Parse(strAccept.Substring(0, 5));
-                                receiptData = strAccept.Substring(5);
+                                iID = Int32.Parse(strMessage.Substring(0, 5));
+                                receiptData = strMessage.Substring(5);
                             }
                             catch (FormatException)
                             {
-                                Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(strAccept);
+                                Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(strMessage);
 
                                 if (data["id"] != null && data["id"].ToString().Length > 0)
                                 {
