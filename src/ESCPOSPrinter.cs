@@ -2125,9 +2125,7 @@ namespace BrateTor
         static void DisplayCertificateInformation(SslStream stream)
         {
             X509Certificate local = stream.LocalCertificate;
-            X509Certificate local1 = stream.LocalCertificate;
             X509Certificate remote = stream.RemoteCertificate;
-            X509Certificate remote1 = stream.RemoteCertificate;
         }
 
         static void EndAuthenticateCallback(ClientState cState)
@@ -2187,7 +2185,6 @@ namespace BrateTor
             byte second;
             bool masked;
             int length;
-            byte[] _buffer1;
             int nIdx;
 
             try
@@ -2197,10 +2194,9 @@ namespace BrateTor
                 // 0 = mask (1bit), payload length (7bit)
 
                 strHeader = string.Empty;
-                _buffer1 = _headerBuffer;
-                for (nIdx = 0; nIdx < _buffer1.Length; nIdx++)
+                for (nIdx = 0; nIdx < _headerBuffer.Length; nIdx++)
                 {
-                    byte b = _buffer1[nIdx];
+                    byte b = _headerBuffer[nIdx];
                     strHeader += string.Format("{0:X2}", b);
                 }
 

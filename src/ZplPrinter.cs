@@ -2362,20 +2362,7 @@ namespace BrateTor
         static void DisplayCertificateInformation(SslStream stream)
         {
             X509Certificate localCertificate = stream.LocalCertificate;
-            if (stream.LocalCertificate != null)
-            {
-            }
-            else
-            {
-            }
-
             X509Certificate remoteCertificate = stream.RemoteCertificate;
-            if (stream.RemoteCertificate != null)
-            {
-            }
-            else
-            {
-            }
         }
 
         private static void EndAuthenticateCallback(ClientState cState)
