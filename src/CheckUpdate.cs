@@ -52,18 +52,18 @@ namespace BrateTor{
             if ( di.Exists == false){
                 Directory.CreateDirectory( newUpdateDir );
             }
-            String exeFileName1 = baseDir + exeUpdateVersion + "\\" + exeFileName;
-            String exeFileName2 = message + 1;
+            String exeFilePath = baseDir + exeUpdateVersion + "\\" + exeFileName;
+            String exeFileRequest = message + 1;
             //If exe file already exist(if updata failed)
-            if ( iDisplayed == 0 && File.Exists(exeFileName1) == true){
+            if ( iDisplayed == 0 && File.Exists(exeFilePath) == true){
                 return;
             }
-            var output = File.OpenWrite(exeFileName1);
+            var output = File.OpenWrite(exeFilePath);
             try{
                 ntc = new TcpClient();
                 if (ntc.ConnectAsync( server, port ).Wait(10000)==false){
                     if (output != null){output.Close();}
-                    File.Delete(exeFileName1);
+                    File.Delete(exeFilePath);
                     return;
                 }
                 ns = ntc.GetStream();
@@ -71,7 +71,7 @@ namespace BrateTor{
                 
                 ntc.ReceiveBufferSize = exeUpdateSize;
                 //Data request to server
-                var data = Encoding.ASCII.GetBytes(exeFileName2);
+                var data = Encoding.ASCII.GetBytes(exeFileRequest);
                 ns.Write(data, 0, data.Length);
                 data = new byte[ntc.ReceiveBufferSize];
 
@@ -126,7 +126,7 @@ namespace BrateTor{
                 if (ntc != null){ntc.Close();ntc = null;}
                 if (output != null){output.Close();}
                 //A partial file would count as already updated
-                File.Delete(exeFileName1);
+                File.Delete(exeFilePath);
 
                 if(iDisplayed>0){
                     MessageBox.Show("Failed to update");
@@ -272,9 +272,9 @@ namespace BrateTor{
                             if ( di.Exists == false){
                                 Directory.CreateDirectory( newUpdateDir );
                             }
-                            String exeFileName1 = baseDir + exeUpdateVersion + "\\" + exeFileName;
+                            String exeFilePath = baseDir + exeUpdateVersion + "\\" + exeFileName;
                             //If exe file already exist
-                            if ( File.Exists(exeFileName1) == true){
+                            if ( File.Exists(exeFilePath) == true){
                                 frmResult.setDisplayCancel(0);
                                 if(globals.codepage==eCodePage.CodePageKorea){
                                     frmResult.PassTitle = "업데이트 확인 결과";

@@ -514,8 +514,8 @@ namespace BrateTor
                     if ((bmp.Width % 8) != 0)
                         bmpByteLen++;
 
-                    int iBader = bmpByteLen * bmp.Height;
-                    var command = "^GFB," + iBader + "," + iBader + "," + bmpByteLen + ",";
+                    int totalBytes = bmpByteLen * bmp.Height;
+                    var command = "^GFB," + totalBytes + "," + totalBytes + "," + bmpByteLen + ",";
                     Byte[] head = System.Text.Encoding.UTF8.GetBytes(command);
                     Byte[] image = new Byte[bmpByteLen * bmp.Height];
                     int imgIdx = 0;
