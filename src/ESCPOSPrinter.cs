@@ -2316,17 +2316,17 @@ namespace BrateTor
                         return (int)ErrorCode.ERR_IO_HEADER_READ;
                 }
 
-                string reqStr2;
+                string reqHeaders;
                 if (globals.useSSL > 0)
                 {
-                    reqStr2 = readHeadersSSL(sslStream);
+                    reqHeaders = readHeadersSSL(sslStream);
                 }
                 else
                 {
-                    reqStr2 = readHeaders(stream);
+                    reqHeaders = readHeaders(stream);
                 }
 
-                strRequest = reqStr + reqStr2;
+                strRequest = reqStr + reqHeaders;
                 request = Request.GetRequest(strRequest);
 
                 if (request.URL.IndexOf("/aPrintServer/", 0, request.URL.Length) == -1)

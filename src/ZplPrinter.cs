@@ -2640,7 +2640,7 @@ namespace BrateTor
             int id = 1;
 
             string cmd = string.Empty;
-            string result2 = string.Empty;
+            string printerStatus = string.Empty;
 
             if (request.Type.Equals("POST"))
             {
@@ -2746,7 +2746,7 @@ namespace BrateTor
                                         case 0:
                                         case 2:
                                             {
-                                                result2 = "ready";
+                                                printerStatus = "ready";
                                                 int iRet = 0;
                                                 iRet = LKPrint.OutputCompletePrinting(10000);
                                                 if (iRet != 0)
@@ -2754,10 +2754,10 @@ namespace BrateTor
                                                     iRet = LKPrint.PrinterSts();
                                                     switch (iRet)
                                                     {
-                                                        case 1: { result2 = "Cover Open"; break; }
-                                                        case 4: { result2 = "Paper Empty"; break; }
-                                                        case 8: { result2 = "Power Off"; break; }
-                                                        case 2: { result2 = "ready"; break; }
+                                                        case 1: { printerStatus = "Cover Open"; break; }
+                                                        case 4: { printerStatus = "Paper Empty"; break; }
+                                                        case 8: { printerStatus = "Power Off"; break; }
+                                                        case 2: { printerStatus = "ready"; break; }
                                                         default:
                                                             break;
                                                     }
@@ -2766,24 +2766,24 @@ namespace BrateTor
                                             }
                                         case 1:
                                             {
-                                                result2 = "Cover Open";
+                                                printerStatus = "Cover Open";
                                                 break;
                                             }
                                         case 4:
                                             {
-                                                result2 = "Paper Empty";
+                                                printerStatus = "Paper Empty";
                                                 break;
                                             }
                                         case 8:
                                             {
-                                                result2 = "Power Off";
+                                                printerStatus = "Power Off";
                                                 break;
                                             }
                                         default:
                                             break;
                                     }
 
-                                    o.Add("Result", result2);
+                                    o.Add("Result", printerStatus);
                                     break;
                                 }
                             case 1:
@@ -2805,7 +2805,7 @@ namespace BrateTor
                                     {
                                         uint s = 0x0001;
                                         String strResult = "Unknown Error";
-                                        result2 = "ready";
+                                        printerStatus = "ready";
                                         for (i = 1; i < 32; i++)
                                         {
                                             if ((result & s) > 0 && i < 15)
@@ -2815,7 +2815,7 @@ namespace BrateTor
                                                 {
                                                     strResult = "Unknown Error";
                                                 }
-                                                result2 = strResult;
+                                                printerStatus = strResult;
                                                 break;
                                             }
                                             s <<= 1;
@@ -2826,7 +2826,7 @@ namespace BrateTor
                                             result = ZPLPRINT.writeRfidResult(3000);
                                             if (result == 0) // RFID result OK (Success!)
                                             {
-                                                o.Add("Result", result2);
+                                                o.Add("Result", printerStatus);
                                             }
                                             else if (result == -1) // RFID NO Response
                                             {
@@ -2839,7 +2839,7 @@ namespace BrateTor
                                         }
                                         else
                                         {
-                                            o.Add("Result", result2);
+                                            o.Add("Result", printerStatus);
                                         }
                                     }
                                     break;
@@ -2862,13 +2862,13 @@ namespace BrateTor
                                     {
                                         if ((result & 15) > 0)
                                         {
-                                            result2 = "error";
+                                            printerStatus = "error";
                                         }
                                         else
                                         {
-                                            result2 = "ready";
+                                            printerStatus = "ready";
                                         }
-                                        o.Add("Result", result2);
+                                        o.Add("Result", printerStatus);
                                     }
                                     break;
                                 }
@@ -2927,11 +2927,11 @@ namespace BrateTor
                                     result = LKPrint.PrinterSts();
                                     switch (result)
                                     {
-                                        case 1: { result2 = "Cover Open"; break; }
-                                        case 4: { result2 = "Paper Empty"; break; }
-                                        case 8: { result2 = "Power Off"; break; }
-                                        case 2: { result2 = "NoError"; break; }
-                                        case 0: { result2 = "NoError"; break; }
+                                        case 1: { printerStatus = "Cover Open"; break; }
+                                        case 4: { printerStatus = "Paper Empty"; break; }
+                                        case 8: { printerStatus = "Power Off"; break; }
+                                        case 2: { printerStatus = "NoError"; break; }
+                                        case 0: { printerStatus = "NoError"; break; }
                                         default:
                                             break;
                                     }
@@ -2945,18 +2945,18 @@ namespace BrateTor
                                     {
                                         if (result == -2)
                                         {
-                                            result2 = "Invalid Response";
+                                            printerStatus = "Invalid Response";
                                         }
                                         else if (result == -1)
                                         {
-                                            result2 = "No Response";
+                                            printerStatus = "No Response";
                                         }
                                     }
                                     else
                                     {
                                         uint s = 0x0001;
                                         String strResult = "Unknown Error";
-                                        result2 = "ready";
+                                        printerStatus = "ready";
                                         for (i = 1; i < 32; i++)
                                         {
                                             if ((result & s) > 0 && i < 15)
@@ -2966,7 +2966,7 @@ namespace BrateTor
                                                 {
                                                     strResult = "Unknown Error";
                                                 }
-                                                result2 = strResult;
+                                                printerStatus = strResult;
                                                 break;
                                             }
                                             s <<= 1;
@@ -2981,33 +2981,33 @@ namespace BrateTor
                                     {
                                         if (result == -2)
                                         {
-                                            result2 = "Invalid Response";
+                                            printerStatus = "Invalid Response";
                                         }
                                         else if (result == -1)
                                         {
-                                            result2 = "No Response";
+                                            printerStatus = "No Response";
                                         }
                                     }
                                     else if ((result & 15) > 0)
                                     {
                                         switch (result)
                                         {
-                                            case 1: { result2 = "Cover Open"; break; }
-                                            case 4: { result2 = "Paper Empty"; break; }
-                                            case 8: { result2 = "Power Off"; break; }
-                                            case 2: { result2 = "NoError"; break; }
+                                            case 1: { printerStatus = "Cover Open"; break; }
+                                            case 4: { printerStatus = "Paper Empty"; break; }
+                                            case 8: { printerStatus = "Power Off"; break; }
+                                            case 2: { printerStatus = "NoError"; break; }
                                             default:
                                                 break;
                                         }
                                     }
                                     else
                                     {
-                                        result2 = "ready";
+                                        printerStatus = "ready";
                                     }
                                     break;
                                 }
                         }
-                        o.Add("Result", result2);
+                        o.Add("Result", printerStatus);
                     }
                     src = System.Text.Encoding.UTF8.GetBytes(o.ToString());
                 }
@@ -3561,7 +3561,7 @@ namespace BrateTor
                                                 case 0:
                                                 case 2:
                                                     {
-                                                        result2 = "ready";
+                                                        printerStatus = "ready";
                                                         int iRet = 0;
                                                         iRet = LKPrint.OutputCompletePrinting(10000);
                                                         if (iRet != 0)
@@ -3569,10 +3569,10 @@ namespace BrateTor
                                                             iRet = LKPrint.PrinterSts();
                                                             switch (iRet)
                                                             {
-                                                                case 1: { result2 = "Cover Open"; break; }
-                                                                case 4: { result2 = "Paper Empty"; break; }
-                                                                case 8: { result2 = "Power Off"; break; }
-                                                                case 2: { result2 = "ready"; break; }
+                                                                case 1: { printerStatus = "Cover Open"; break; }
+                                                                case 4: { printerStatus = "Paper Empty"; break; }
+                                                                case 8: { printerStatus = "Power Off"; break; }
+                                                                case 2: { printerStatus = "ready"; break; }
                                                                 default:
                                                                     break;
                                                             }
@@ -3581,24 +3581,24 @@ namespace BrateTor
                                                     }
                                                 case 1:
                                                     {
-                                                        result2 = "Cover Open";
+                                                        printerStatus = "Cover Open";
                                                         break;
                                                     }
                                                 case 4:
                                                     {
-                                                        result2 = "Paper Empty";
+                                                        printerStatus = "Paper Empty";
                                                         break;
                                                     }
                                                 case 8:
                                                     {
-                                                        result2 = "Power Off";
+                                                        printerStatus = "Power Off";
                                                         break;
                                                     }
                                                 default:
                                                     break;
                                             }
 
-                                            o.Add("Result", result2);
+                                            o.Add("Result", printerStatus);
                                             break;
                                         }
                                     case 1:
@@ -3619,7 +3619,7 @@ namespace BrateTor
                                             {
                                                 uint s = 0x0001;
                                                 String strResult = "Unknown Error";
-                                                result2 = "ready";
+                                                printerStatus = "ready";
                                                 for (i = 1; i < 32; i++)
                                                 {
                                                     if ((result & s) > 0 && i < 15)
@@ -3630,7 +3630,7 @@ namespace BrateTor
                                                             strResult = "Unknown Error";
                                                         }
 
-                                                        result2 = strResult;
+                                                        printerStatus = strResult;
                                                         break;
                                                     }
                                                     s <<= 1;
@@ -3641,7 +3641,7 @@ namespace BrateTor
                                                     result = ZPLPRINT.writeRfidResult(3000);
                                                     if (result == 0) // RFID result OK (Success!)
                                                     {
-                                                        o.Add("Result", result2);
+                                                        o.Add("Result", printerStatus);
                                                     }
                                                     else if (result == -1) // RFID NO Response
                                                     {
@@ -3654,7 +3654,7 @@ namespace BrateTor
                                                 }
                                                 else
                                                 {
-                                                    o.Add("Result", result2);
+                                                    o.Add("Result", printerStatus);
                                                 }
                                             }
 
@@ -3678,13 +3678,13 @@ namespace BrateTor
                                             {
                                                 if ((result & 15) > 0)
                                                 {
-                                                    result2 = "error";
+                                                    printerStatus = "error";
                                                 }
                                                 else
                                                 {
-                                                    result2 = "ready";
+                                                    printerStatus = "ready";
                                                 }
-                                                o.Add("Result", result2);
+                                                o.Add("Result", printerStatus);
                                             }
                                             break;
                                         }
