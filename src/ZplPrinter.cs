@@ -1539,7 +1539,6 @@ namespace BrateTor
                 int diameter = 0;
                 int border = 0;
                 int color = 0;
-                string properity = string.Empty;
                 char l = msg[0];
                 int iMlen = mStr.Length;
                 for (i = 1; i < iMlen; i++)
@@ -1596,7 +1595,6 @@ namespace BrateTor
                 int width = 0;
                 int height = 0;
                 int border = 0;
-                string properity = string.Empty;
                 char t = msg[0];
                 char l = msg[1];
                 int iMlen = mStr.Length;
@@ -1659,7 +1657,6 @@ namespace BrateTor
                 int width = 0;
                 int height = 0;
                 int border = 0;
-                string properity = string.Empty;
                 char l = msg[0];
                 int iMlen = mStr.Length;
                 for (i = 1; i < iMlen; i++)
@@ -1771,7 +1768,6 @@ namespace BrateTor
                 int width = 0;
                 int height = 0;
                 int border = 0;
-                string properity = string.Empty;
                 char l = msg[0];
                 char t = msg[1];
                 int iMlen = mStr.Length;
