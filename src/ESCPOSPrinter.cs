@@ -54,7 +54,7 @@ namespace BrateTor
 
         private byte[] _headerBuffer = new byte[14];
         private byte[] _maskKey = new byte[4];
-        private byte[] CrLf = new byte[] { 0x0d, 0x0a };
+        private byte[] CrLf = new byte[] { ESCPOS.CR, ESCPOS.LF };
 
         public string PassErrorMsg
         {
@@ -552,7 +552,7 @@ namespace BrateTor
                 int height = signPad2.Height;               
                 int heightL = height % 256;
                 int heightM = height / 256;
-                byte[] command = new byte[] { 0x1d, 0x76, 0x30, 0x00, (byte)width, 0x00, (byte)heightL, (byte)heightM };
+                byte[] command = new byte[] { ESCPOS.GS, 0x76, 0x30, 0x00, (byte)width, 0x00, (byte)heightL, (byte)heightM };
                 byte[] data = new byte[width * signPad2.Height];
                 double r;
                 double g;
@@ -739,7 +739,7 @@ namespace BrateTor
                 int height = signPad2.Height;
                 int heightL = height % 256;
                 int heightM = height / 256;
-                byte[] bCommand = new byte[] { 0x1d, 0x76, 0x30, 0x00, (byte)width, 0x00, (byte)heightL, (byte)heightM };
+                byte[] bCommand = new byte[] { ESCPOS.GS, 0x76, 0x30, 0x00, (byte)width, 0x00, (byte)heightL, (byte)heightM };
                 byte[] bData = new byte[width * signPad2.Height];
                 double r;
                 double g;
