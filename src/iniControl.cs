@@ -36,11 +36,10 @@ namespace BrateTor
         /// </summary>
         public string getIni(string lpAppName, string lpKeyName, string lpDefault, string filePath)
         {
-            string filePath2 = filePath;
             try
             {
                 StringBuilder stringBuilder = new StringBuilder(256);
-                GetPrivateProfileString(lpAppName, lpKeyName, lpDefault, stringBuilder, stringBuilder.Capacity, filePath2);
+                GetPrivateProfileString(lpAppName, lpKeyName, lpDefault, stringBuilder, stringBuilder.Capacity, filePath);
                 return stringBuilder.ToString();
             }
             catch (Exception)
@@ -56,8 +55,7 @@ namespace BrateTor
         {
             try
             {
-                string filePath2 = filePath;
-                WritePrivateProfileString(lpAppName, lpKeyName, lpValue, filePath2);
+                WritePrivateProfileString(lpAppName, lpKeyName, lpValue, filePath);
                 return true;
             }
             catch (Exception)
